@@ -1,0 +1,46 @@
+using System;
+using System.Collections.Specialized;
+using System.Text;
+
+using RinGOch.HtmlGenerators;
+
+namespace RinGOch.PostProcessors
+{
+    public class TwoChPostProcessor
+    {
+        public static byte[] Process(StringDictionary param)
+        {
+            Encoding E = Encoding.GetEncoding("shift-jis");
+
+            if (param["name"] == "")
+            {
+                param["name"] = "名無し";
+            }
+
+            try
+            {
+                if (Interface.CanPost())
+                {
+                    Guid guid = new Guid(param["key"]);
+
+                    WebHeaderInfo info = WebCacheReader.ReadHeader(guid);
+                    if (info == null)
+                        throw new Exception();
+
+                    Interface.PostToBbs(info.GUID, param["from"], param["message"], "", null, "");
+                    ReadCache.Clear(info.GUID);
+
+                    return E.GetBytes("投稿成功");
+                }
+                else
+                {
+                    return E.GetBytes("連投制限中");
+                }
+            }
+            catch
+            {
+                return E.GetBytes("エラー");
+            }
+        }
+    }
+}

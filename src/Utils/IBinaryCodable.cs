@@ -1,0 +1,7 @@
+using System.IO;
+
+namespace RinGOch {
+	public interface IBinaryCodable {
+		void Serialize(Stream strm);
+	}
+}

@@ -1,0 +1,5 @@
+namespace RinGOch.WikiEngine {
+	public interface IWikiTransformer {
+		string Transform(string contents);
+	}
+}
