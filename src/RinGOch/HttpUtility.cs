@@ -17,6 +17,16 @@ namespace RinGOch
             return System.Web.HttpUtility.UrlDecode(url, encoding);
         }
 
+        public static byte[] UrlDecodeToBytes(string url)
+        {
+            return System.Web.HttpUtility.UrlDecodeToBytes(url);
+        }
+
+        public static byte[] UrlDecodeToBytes(byte[] bytes, int offset, int count)
+        {
+            return System.Web.HttpUtility.UrlDecodeToBytes(bytes, offset, count);
+        }
+
         public static byte[] UrlDecodeToBytes(string url, System.Text.Encoding encoding)
         {
             return System.Web.HttpUtility.UrlDecodeToBytes(url, encoding);

@@ -55,7 +55,7 @@ namespace RinGOch.HtmlGenerators
 			Array.Sort(headers, new WebHeaderComparer(WebHeaderComparerField.Update, true));
 			foreach (WebHeaderInfo header in headers)
 			if (header.Category.ToLower() == cate || cate == "すべて")
-			if (header.Type == WebType.FileBoard || header.Type == WebType.ImageBoard || header.Type == WebType.Thread)
+			if (header.Type == WebType.FileBoard || header.Type == WebType.ImageBoard || header.Type == WebType.TextOnlyBoard)
 			{
 				if(HttpServerSetting.UseExtendedDat)
 					writer.WriteLine(header.GUID.ToString() + @".cgi<>" + HttpUtility.HtmlEncode(header.Title) + @" (" + header.Posts.ToString() + ")");
@@ -71,7 +71,7 @@ namespace RinGOch.HtmlGenerators
 			if (WebCacheReader.IsCached(id))
 			{
 				WebHeaderInfo info = WebCacheReader.ReadHeader(id);
-				if (info.Type != WebType.FileBoard && info.Type != WebType.ImageBoard && info.Type != WebType.Thread)
+				if (info.Type != WebType.FileBoard && info.Type != WebType.ImageBoard && info.Type != WebType.TextOnlyBoard)
 					return string.Empty;
 
 				WebPostInfo[] posts = WebCacheReader.ReadAllPost(info.GUID);
@@ -126,7 +126,7 @@ namespace RinGOch.HtmlGenerators
 			if (WebCacheReader.IsCached(id))
 			{
 				WebHeaderInfo info = WebCacheReader.ReadHeader(id);
-				if (info.Type != WebType.FileBoard && info.Type != WebType.ImageBoard && info.Type != WebType.Thread)
+				if (info.Type != WebType.FileBoard && info.Type != WebType.ImageBoard && info.Type != WebType.TextOnlyBoard)
 					return string.Empty;
 
 				WebPostInfo[] posts = WebCacheReader.ReadAllPost(info.GUID);

@@ -353,7 +353,7 @@ namespace RinGOch.HtmlGenerators
 					{
 						if (info.Type==WebType.FileBoard ||
 							info.Type==WebType.ImageBoard ||
-							info.Type==WebType.TextBoard)
+							info.Type==WebType.TextOnlyBoard)
 						{
 							bbstemp=HttpServerSetting.BBSParameter.Replace("/","");
 						}
@@ -501,7 +501,7 @@ namespace RinGOch.HtmlGenerators
 							if (IntegerParse(param["ft"]) != -2 &&
 								!(IntegerParse(param["ft"]) == -1 &&
 								(
-								info.Type==WebType.TextBoard||
+								info.Type==WebType.TextOnlyBoard||
 								info.Type==WebType.ImageBoard||
 								info.Type==WebType.FileBoard)) &&
 								IntegerParse(param["ft"]) != (int)info.Type)
@@ -647,7 +647,7 @@ namespace RinGOch.HtmlGenerators
 						if (
 							info.Type==WebType.FileBoard ||
 							info.Type==WebType.ImageBoard ||
-							info.Type==WebType.TextBoard)
+							info.Type==WebType.TextOnlyBoard)
 						{
 							bbsTemp=HttpServerSetting.BBSParameter.Replace("/","");
 						}
@@ -968,7 +968,7 @@ namespace RinGOch.HtmlGenerators
 							count_threads++;
 
 							//テキスト掲示板
-							if ((doTextBbs && header.Type==WebType.TextBoard )||
+							if ((doTextBbs && header.Type==WebType.TextOnlyBoard )||
 								(doImageBbs&&header.Type==WebType.ImageBoard)||
 								(doFileBbs&&header.Type==WebType.FileBoard))
 							{
