@@ -161,7 +161,7 @@ namespace RinGOch.HtmlGenerators {
             header = TemplateFieldReplacer.ReplaceWikiFields(header, info, null, accepted_posts);
             sb.Append(TemplateFieldReplacer.ReplaceCommonHeaderFields(listpage.Substring(0, listpage.IndexOf("<!--BEGIN LOOP-->")), info));
             foreach (WebPostInfo wpi in accepted_posts) {
-                if (wpi.WikiName != null && !wpi.WikiName.Equals("") && !names.Contains(wpi.WikiName) && !wpi.WikiName.StartsWith("\0")) {
+                if (wpi.WikiName != null && !wpi.WikiName.Equals("") && !names.Contains(wpi.WikiName) && !wpi.WikiName.StartsWith("\0", StringComparison.Ordinal)) {
                     names.Add(wpi.WikiName);
                 }
             }
@@ -217,7 +217,7 @@ namespace RinGOch.HtmlGenerators {
                 wpi = new WebPostInfo("", "", DateTime.Now, Guid.NewGuid(), null, null, wikiname, null);
                 editpage = TemplateFieldReplacer.ReplaceWikiFields(editpage, info, wpi, accepted_posts);
             }
-            if (!wpi.FileName.Equals("") && wpi.FileName.StartsWith("\0")) {
+            if (!wpi.FileName.Equals("") && wpi.FileName.StartsWith("\0", StringComparison.Ordinal)) {
                 throw new Exception("このWikiページは特殊データのため編集することは出来ません。");
             }
 
@@ -286,7 +286,7 @@ namespace RinGOch.HtmlGenerators {
             Array.Reverse(accepted_posts);
             ArrayList names = new ArrayList();
             foreach (WebPostInfo wpi in accepted_posts) {
-                if (wpi.WikiName != null && !names.Contains(wpi.WikiName) && !wpi.WikiName.StartsWith("\0")) {
+                if (wpi.WikiName != null && !names.Contains(wpi.WikiName) && !wpi.WikiName.StartsWith("\0", StringComparison.Ordinal)) {
                     names.Add(wpi.WikiName);
                 }
             }
@@ -333,7 +333,7 @@ namespace RinGOch.HtmlGenerators {
 
             WebPostInfo[] accepted_posts = WebCacheReader.ReadAllPost(info.GUID);
             WebPostInfo wpi = GetNewestWikiName(accepted_posts, info, wikiname, id);
-            if (wpi.FileName != null && wpi.FileName.StartsWith("\0")) {
+            if (wpi.FileName != null && wpi.FileName.StartsWith("\0", StringComparison.Ordinal)) {
                 throw new Exception("指定されたWikiNameは特殊ページをあらわしているので、添付関連操作は実行できません");
             }
 

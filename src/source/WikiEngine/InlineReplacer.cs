@@ -500,7 +500,7 @@ namespace RinGOch.WikiEngine
 					if ( !alreadyExistWikiName.Contains(current.WikiName) ) {
 						alreadyExistWikiName.Add(current.WikiName);
 						
-						if ( !current.WikiName.StartsWith("\0") ) {
+						if ( !current.WikiName.StartsWith("\0", StringComparison.Ordinal) ) {
 						
 							if ( !current.Posted.Date.Equals(beforeDate) ) {
 								if ( j > 0 ) sb.Append(t3);

@@ -1,0 +1,21 @@
+using System.Text.RegularExpressions;
+
+namespace RinGOch.WikiEngine.LineData.Chains
+{
+	public class HeadingLineChain : LineChain
+	{
+		public HeadingLineChain()
+		{
+		}
+
+		protected override ILineData CreateLineData( string line )
+		{
+			Match m = Regex.Match( line, @"^(?<keyword>\*{1,3})(?<content>.*)" );
+			if ( m.Success )
+			{
+				return new HeadingLineData( m.Groups[ "keyword" ].Value, m.Groups[ "content" ].Value );
+			}
+			return null;
+		}
+	}
+}
