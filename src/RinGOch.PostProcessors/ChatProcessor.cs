@@ -18,7 +18,7 @@ namespace RinGOch.PostProcessors
             string message = "Found";
             string[] headers = new string[]{
                 "Location",
-                "chat.p2p?room=" + HttpUtility.UrlEncode(param["room"], Encoding.Default) + ((param["count"] == null) ? "" : "&count=" + param["count"]) + ((param["type"] == null) ? "" : "&type=" + param["type"]) + ((param["sort"] == null) ? "" : "&sort=" + param["sort"])
+                "chat.p2p?room=" + HttpUtility.UrlEncode(param["room"], Encoding.GetEncoding("shift-jis")) + ((param["count"] == null) ? "" : "&count=" + param["count"]) + ((param["type"] == null) ? "" : "&type=" + param["type"]) + ((param["sort"] == null) ? "" : "&sort=" + param["sort"])
             };
 
             throw new HttpException(code, message, headers);

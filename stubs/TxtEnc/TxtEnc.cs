@@ -1,5 +1,6 @@
 // Stand-in for TxtEnc, the outside text-encoding detector the gateway was built against (not to be had).
-// Detection is handed on to the NuGet package UTF.Unknown.
+// Valid UTF-8 (ASCII included) is UTF-8; other bytes are Shift_JIS or EUC-JP, told apart by the NuGet
+// package UTF.Unknown.
 using System.Text;
 using UtfUnknown;
 
@@ -23,11 +24,19 @@ public class TxtEnc
 
 	static Encoding Detect(byte[] data)
 	{
-		DetectionResult result = CharsetDetector.DetectFromBytes(data);
-		if (result.Detected == null || result.Detected.Encoding == null)
+		try
 		{
+			new UTF8Encoding(false, true).GetString(data);
 			return Encoding.UTF8;
 		}
-		return result.Detected.Encoding;
+		catch (DecoderFallbackException)
+		{
+		}
+		DetectionResult result = CharsetDetector.DetectFromBytes(data);
+		if (result.Detected != null && result.Detected.EncodingName == "euc-jp")
+		{
+			return Encoding.GetEncoding("euc-jp");
+		}
+		return Encoding.GetEncoding("shift_jis");
 	}
 }

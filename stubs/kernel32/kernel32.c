@@ -49,8 +49,8 @@ static int same(const char *b, const char *e, const char *s)
 }
 
 /*
- * Walks the lines of text. Returns the line of key in section (or, key NULL, the line
- * after the last line of section; or NULL when not found). *in_section: the section was seen.
+ * Walks the lines of text. Returns the line of key in section (value[0..1]: its value), or NULL.
+ * *section_end: just after the section's last line (NULL when there is no such section).
  */
 static const char *find(const char *text, const char *section, const char *key, const char **value, const char **section_end)
 {

@@ -112,7 +112,7 @@ namespace RinGOch.Tests
 			Guid blog = gw.CreatePage("管理するブログ", WebType.Blog);
 			PostEntry(blog, null, "2024/05/06", "消す記事", "消す本文");
 			foreach (string page in new string[] { "0", "1", "3", "4", "5", "6", "7", "8" })
-				Assert.Equal(200, gw.Get("/blogmgr.p2p?page=" + page + "&id=" + blog).Status);
+				Assert.Contains("class=\"menu\"", gw.Get("/blogmgr.p2p?page=" + page + "&id=" + blog).Text);
 			Assert.Contains("消す記事", gw.Get("/blogmgr.p2p?page=2&id=" + blog).Text);
 
 			Response r = gw.Post("/blogmgr.p2p", Form("page", "2", "id", blog.ToString(), "del_2024/05/06_x", "消す記事"));
@@ -128,7 +128,9 @@ namespace RinGOch.Tests
 			{
 				Assert.Equal(401, gw.Get("/" + blog + "/post.p2p").Status);
 				PostEntry(blog, null, "2024/05/06", "鍵なしの記事", "x");
-				Assert.DoesNotContain("鍵なしの記事", gw.Get("/" + blog + "/").Text);
+				string main = gw.Get("/" + blog + "/").Text;
+				Assert.Contains("鍵の無いブログ", main);
+				Assert.DoesNotContain("鍵なしの記事", main);
 			});
 		}
 
