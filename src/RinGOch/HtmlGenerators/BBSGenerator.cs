@@ -66,7 +66,7 @@ namespace RinGOch.HtmlGenerators {
 		private static string GetBbsTemplatePath(string name) {
 			const string baseDir = "template\\xml\\bbs\\";
 			string path = baseDir + name;
-			if (!Path.GetFullPath(path).StartsWith(Path.GetFullPath(baseDir), StringComparison.OrdinalIgnoreCase)) {
+			if (!Path.GetFullPath(path).StartsWith(Path.GetFullPath(baseDir).TrimEnd('/'), StringComparison.OrdinalIgnoreCase)) {
 				throw new HttpException(404, "Not Found");
 			}
 			return path;
