@@ -12,9 +12,9 @@ namespace RinGOch.PostProcessors
         {
             Encoding E = Encoding.GetEncoding("shift-jis");
 
-            if (param["name"] == "")
+            if (param["from"] == "")
             {
-                param["name"] = "名無し";
+                param["from"] = "名無し";
             }
 
             try

@@ -29,9 +29,8 @@ namespace RinGOch.HtmlGenerators
 			int index = menuHtml.ToLower().LastIndexOf("<br>");
 			if (index < 0)
 				index = menuHtml.Length;
-			menuHtml = menuHtml.Substring(0, index);
 			
-			writer.Write(menuHtml);
+			writer.Write(menuHtml.Substring(0, index));
 			writer.WriteLine("<BR><BR><B>RinGOch</B><BR>");
 			writer.WriteLine("<A HREF=" + HttpHtmlGenerator.CreateLocalAddress() + HttpUtility.UrlEncode("すべて") + "/>" + HttpUtility.HtmlEncode("すべて") + "</A><br>");
 			foreach (string name in WebCategories.Categories)

@@ -259,7 +259,7 @@ namespace RinGOch.HtmlGenerators
 			}
 			catch
 			{
-				temp=temp.Replace("%_ringoch_mem_managed%","ERROR");
+				temp=temp.Replace("%_ringoch_mem_manage%","ERROR");
 			}
 
 			//プロセスメモリ

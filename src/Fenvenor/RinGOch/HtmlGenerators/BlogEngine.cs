@@ -461,7 +461,7 @@ namespace RinGOch.HtmlGenerators
 							if (file.Posted.Date == modifiedSince.Date && file.Posted.Hour == modifiedSince.Hour && file.Posted.Minute == modifiedSince.Minute && file.Posted.Second == modifiedSince.Second)
 								throw new HttpException(304, "Not Modified");
 
-							response.Add("Last-Modified", file.Posted.ToUniversalTime().ToString("ddd, dd MMM yyyy hh\\:mm\\:ss ", System.Globalization.DateTimeFormatInfo.InvariantInfo) + "GMT");
+							response.Add("Last-Modified", file.Posted.ToUniversalTime().ToString("ddd, dd MMM yyyy HH\\:mm\\:ss ", System.Globalization.DateTimeFormatInfo.InvariantInfo) + "GMT");
 							mime = HttpServer.GetMimeType(file.FileName);
 							return file.RawData;
 						}
