@@ -45,21 +45,6 @@ namespace RinGOch.Tests
 			return "/" + blog + "/" + date + "/" + BlogData.GetTitleHash(title);
 		}
 
-		// このノードが管理鍵を持たない間 body を実行
-		void WithoutKey(Guid blog, Action body)
-		{
-			string key = Path.Combine(gw.Folder, "Settings", "ManagedThreads", blog + ".dat");
-			File.Move(key, key + ".away");
-			try
-			{
-				body();
-			}
-			finally
-			{
-				File.Move(key + ".away", key);
-			}
-		}
-
 		[Fact]
 		public void EntryIsReadOnEveryPage()
 		{
@@ -124,7 +109,7 @@ namespace RinGOch.Tests
 		public void EntryWithoutKeyOrPasswordIsRefused()
 		{
 			Guid blog = gw.CreatePage("鍵の無いブログ", WebType.Blog);
-			WithoutKey(blog, delegate
+			gw.WithoutManagerKey(blog, delegate
 			{
 				Assert.Equal(401, gw.Get("/" + blog + "/post.p2p").Status);
 				PostEntry(blog, null, "2024/05/06", "鍵なしの記事", "x");
@@ -139,7 +124,7 @@ namespace RinGOch.Tests
 		{
 			Guid blog = gw.CreatePage("鍵を預けるブログ", WebType.Blog);
 			Assert.Contains("鍵登録に成功しました", gw.Post("/blogmgr.p2p", Form("page", "6", "id", blog.ToString(), "user", "alice", "pass", "secret")).Text);
-			WithoutKey(blog, delegate
+			gw.WithoutManagerKey(blog, delegate
 			{
 				PostEntry(blog, "alice:wrong", "2024/05/06", "違うパスワードの記事", "x");
 				PostEntry(blog, "alice:secret", "2024/05/06", "預けた鍵の記事", "x");

@@ -223,16 +223,10 @@ namespace RinGOch.Tests
 			Assert.Equal(0, h.Posts);
 
 			Assert.Equal("Not Found PageGuid", gw.Post("/manage.p2p", "id=" + Guid.NewGuid()).Text);
-			string key = Path.Combine(gw.Folder, "Settings", "ManagedThreads", id + ".dat");
-			File.Move(key, key + ".away");
-			try
+			gw.WithoutManagerKey(id, delegate
 			{
 				Assert.Contains("変更できませんでした: このページの管理鍵がありません", gw.Post("/manage.p2p", "id=" + id + "&title=x").Text);
-			}
-			finally
-			{
-				File.Move(key + ".away", key);
-			}
+			});
 		}
 
 		[Fact]
@@ -310,6 +304,7 @@ namespace RinGOch.Tests
 				Assert.True(serve.Wait(5000));
 				Assert.StartsWith("<HTML><BODY><B>外の板</B><BR><A HREF=http://127.0.0.1/a/>板A</A><BR><BR><B>RinGOch</B><BR>", text);
 				Assert.Contains("<A HREF=http://127.0.0.1:" + gw.Port + "/" + HttpUtility.UrlEncode("雑談") + "/>雑談</A><br>", text);
+				Assert.EndsWith("<br></BODY></HTML>", text);
 			}
 			finally
 			{
@@ -329,10 +324,12 @@ namespace RinGOch.Tests
 
 			Response r = gw.Post("/test/bbs.cgi", "bbs=x&key=" + id + "&from=" + E("書いた人") + "&message=" + E("二番目の書き込み"));
 			Assert.Equal("投稿成功", sjis.GetString(r.Body));
+			gw.Post("/test/bbs.cgi", "bbs=x&key=" + id + "&from=&message=" + E("名前の無い書き込み"));
 			string dat = sjis.GetString(gw.Get("/" + E("雑談") + "/dat/" + id + ".dat").Body);
 			Assert.StartsWith("名無し<><>", dat);
 			Assert.Contains("書いた人<><>", dat);
 			Assert.Contains("<>二番目の書き込み<>", dat);
+			Assert.Equal(2, Regex.Matches(dat, "^名無し<><>", RegexOptions.Multiline).Count);
 			Assert.Equal("エラー", sjis.GetString(gw.Post("/test/bbs.cgi", "key=" + Guid.NewGuid() + "&message=x").Body));
 		}
 		#endregion

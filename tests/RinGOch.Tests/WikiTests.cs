@@ -68,16 +68,10 @@ namespace RinGOch.Tests
 			Assert.Contains("管理人の本文", gw.Get("/" + wiki + "/wiki.p2p?name=Page").Text);
 
 			// 管理鍵の無いノードからは編集できない
-			string key = Path.Combine(gw.Folder, "Settings", "ManagedThreads", wiki + ".dat");
-			File.Move(key, key + ".bak");
-			try
+			gw.WithoutManagerKey(wiki, delegate
 			{
 				Assert.Contains("ロック中のため編集できません", gw.Get("/" + wiki + "/edit.p2p?name=Page").Text);
-			}
-			finally
-			{
-				File.Move(key + ".bak", key);
-			}
+			});
 		}
 
 		[Fact]
