@@ -2,12 +2,16 @@
 // It keeps the pages (headers in Cache\headers.dat, posts in Cache\<guid>.dat), the manager keys
 // (Settings\ManagedThreads\<id>.dat), the trips (trip\*.xml), the captcha, the posting intervals
 // (Settings\P2P.ini [P2P] PostInterval seconds, CreateInterval minutes) and chat rooms (in memory),
-// and fills every delegate of RinGOch.Interface from them.
+// and fills every delegate of RinGOch.Interface from them. The server rules that the P2P program's options
+// set are read from Settings\P2P.ini [Server], each key named as its HttpServerSetting property:
+// PublicMode, AuthorizeLocalAccess, AlwaysAuthorize, BasicPassword (user:pass), UseGzipDeflate,
+// LoggingMode, UseExtendedDat (True/False); a key that is absent leaves the property as it is.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Net;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
@@ -44,6 +48,12 @@ namespace P2P
 			HttpServerSetting.ServerPort = port;
 			HttpServerSetting.BBSParameter = "l50";
 			HttpServerSetting.LogFilePath = Environment.CurrentDirectory;
+			foreach (string key in new string[] { "PublicMode", "AuthorizeLocalAccess", "AlwaysAuthorize", "BasicPassword", "UseGzipDeflate", "LoggingMode", "UseExtendedDat" })
+			{
+				PropertyInfo setting = typeof(HttpServerSetting).GetProperty(key);
+				string value = Setting("Server", key, "");
+				if (value != "") setting.SetValue(null, Convert.ChangeType(value, setting.PropertyType), null);
+			}
 
 			_headers.Clear();
 			if (File.Exists(Local(@"Cache\headers.dat")))
@@ -97,9 +107,14 @@ namespace P2P
 
 		static int Setting(string key)
 		{
-			StringBuilder sb = new StringBuilder(64);
-			GetPrivateProfileString("P2P", key, "0", sb, 64, Local(@"Settings\P2P.ini"));
-			return int.Parse(sb.ToString());
+			return int.Parse(Setting("P2P", key, "0"));
+		}
+
+		static string Setting(string section, string key, string def)
+		{
+			StringBuilder sb = new StringBuilder(256);
+			GetPrivateProfileString(section, key, def, sb, 256, Local(@"Settings\P2P.ini"));
+			return sb.ToString();
 		}
 
 		static void GetInformation(out string version, out int connections)
