@@ -333,6 +333,9 @@ namespace RinGOch.HtmlGenerators {
 
             WebPostInfo[] accepted_posts = WebCacheReader.ReadAllPost(info.GUID);
             WebPostInfo wpi = GetNewestWikiName(accepted_posts, info, wikiname, id);
+            if (wpi == null) {
+                wpi = new WebPostInfo("", "", DateTime.Now, Guid.Empty, null, null, wikiname, null);
+            }
             if (wpi.FileName != null && wpi.FileName.StartsWith("\0", StringComparison.Ordinal)) {
                 throw new Exception("指定されたWikiNameは特殊ページをあらわしているので、添付関連操作は実行できません");
             }

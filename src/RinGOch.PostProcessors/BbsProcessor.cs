@@ -78,8 +78,8 @@ namespace RinGOch.PostProcessors
 
             if (failure == true)
             {
-                template = template.Replace("%NAME%", param["name"]).
-                    Replace("%TRIP%", param["trip"]).
+                template = template.Replace("%NAME%", HttpUtility.HtmlEncode(param["name"])).
+                    Replace("%TRIP%", HttpUtility.HtmlEncode(param["trip"])).
                     Replace("%BODYBR%", HttpUtility.HtmlEncode(param["message"]).Replace("\r\n", "\n").Replace("\r", "\n").Replace("\n", "<BR>")).
                     Replace("%BODY%", HttpUtility.HtmlEncode(param["message"])).
                     Replace("%STYLE%", HttpHtmlGenerator.ReadStyleSheet(@"template\bbs\")).
@@ -95,8 +95,8 @@ namespace RinGOch.PostProcessors
             // 投稿限制確認
             if (param.ContainsKey("check") && param["check"].ToLower() == "passed" && Interface.CanPost())
             {
-                template = template.Replace("%NAME%", param["name"]).
-                    Replace("%TRIP%", param["trip"]).
+                template = template.Replace("%NAME%", HttpUtility.HtmlEncode(param["name"])).
+                    Replace("%TRIP%", HttpUtility.HtmlEncode(param["trip"])).
                     Replace("%BODYBR%", HttpUtility.HtmlEncode(param["message"]).Replace("\r\n", "\n").Replace("\r", "\n").Replace("\n", "<BR>")).
                     Replace("%BODY%", HttpUtility.HtmlEncode(param["message"])).
                     Replace("%STYLE%", HttpHtmlGenerator.ReadStyleSheet(@"template\bbs\")).
@@ -126,14 +126,14 @@ namespace RinGOch.PostProcessors
             }
             else if (param.ContainsKey("check") && param["check"].ToLower() == "passed")
             {
-                template = template.Replace("%NAME%", param["name"]).
-                    Replace("%TRIP%", param["trip"]).
+                template = template.Replace("%NAME%", HttpUtility.HtmlEncode(param["name"])).
+                    Replace("%TRIP%", HttpUtility.HtmlEncode(param["trip"])).
                     Replace("%BODYBR%", HttpUtility.HtmlEncode(param["message"]).Replace("\r\n", "\n").Replace("\r", "\n").Replace("\n", "<BR>")).
                     Replace("%BODY%", HttpUtility.HtmlEncode(param["message"])).
                     Replace("%STYLE%", HttpHtmlGenerator.ReadStyleSheet(@"template\bbs\")).
                     Replace("%CHECK%", "Passed").
                     Replace("%BINARY%", param["binary64"]).
-                    Replace("%FILENAME%", param["filename"]).
+                    Replace("%FILENAME%", HttpUtility.HtmlEncode(param["filename"])).
                     Replace("%RESULT%", "連投制限中");
 
                 string resultHeader = TextUtility.GetMiddleRangeString(template, "<!--BEGIN HEADER-->", "<!--END HEADER-->");
@@ -144,14 +144,14 @@ namespace RinGOch.PostProcessors
             }
 
             // 内容確認
-            template = template.Replace("%NAME%", param["name"]).
-                Replace("%TRIP%", param["trip"]).
+            template = template.Replace("%NAME%", HttpUtility.HtmlEncode(param["name"])).
+                Replace("%TRIP%", HttpUtility.HtmlEncode(param["trip"])).
                 Replace("%BODYBR%", HttpUtility.HtmlEncode(param["message"]).Replace("\r\n", "\n").Replace("\r", "\n").Replace("\n", "<BR>")).
                 Replace("%BODY%", HttpUtility.HtmlEncode(param["message"])).
                 Replace("%STYLE%", HttpHtmlGenerator.ReadStyleSheet(@"template\bbs\")).
                 Replace("%CHECK%", "Passed").
                 Replace("%BINARY%", param["binary"]).
-                Replace("%FILENAME%", param["filename"]).
+                Replace("%FILENAME%", HttpUtility.HtmlEncode(param["filename"])).
                 Replace("%RESULT%", "内容の確認");
 
             string resultH = TextUtility.GetMiddleRangeString(template, "<!--BEGIN HEADER-->", "<!--END HEADER-->");

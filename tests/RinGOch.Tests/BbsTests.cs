@@ -87,11 +87,13 @@ namespace RinGOch.Tests
 			Assert.Contains("<span class=\"signError\">◆認証エラー (" + trip + ")</span>", html);
 		}
 
-		[Fact]
-		public void PostGoesThroughTheConfirmationPage()
+		[Theory]
+		[InlineData("", "名無し")]
+		[InlineData("Tom \"T\" Jerry", "Tom &quot;T&quot; Jerry")]	// 確認ページの value="…" で切れない
+		public void PostGoesThroughTheConfirmationPage(string name, string shown)
 		{
 			Guid page = gw.CreatePage("書き込むテキスト板", WebType.TextOnlyBoard);
-			var fields = new Dictionary<string, string> { { "name", "" }, { "trip", "" }, { "message", "確かめる本文" } };
+			var fields = new Dictionary<string, string> { { "name", name }, { "trip", "" }, { "message", "確かめる本文" } };
 			string check = gw.PostMultipart("/" + page + "/", fields, "binary", "", new byte[0]).Text;
 			Assert.Contains("内容の確認", check);
 			Assert.DoesNotContain("確かめる本文", gw.Get("/" + page + "/").Text);
@@ -103,7 +105,7 @@ namespace RinGOch.Tests
 			Assert.Contains("投稿に成功しました", done);
 
 			string id = Regex.Match(done, "ID:(\\S{4})").Groups[1].Value;
-			Assert.Matches("<dl id=\"" + Regex.Escape(id) + "\".*<b>名無し</b>.*確かめる本文", gw.Get("/" + page + "/").Text);
+			Assert.Matches("<dl id=\"" + Regex.Escape(id) + "\".*<b>" + shown + "</b>.*確かめる本文", gw.Get("/" + page + "/").Text);
 		}
 
 		[Theory]

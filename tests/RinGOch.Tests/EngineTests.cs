@@ -43,6 +43,7 @@ namespace RinGOch.Tests
 			Assert.Equal("aaaaaaaa 22222222 33333333", pick("2-"));
 			Assert.Equal("aaaaaaaa", pick(TextUtility.GuidToResID(posts[1].GUID)));
 			Assert.Equal("11111111 22222222", pick("1,3"));
+			Assert.Equal("", pick("9-20"));
 		}
 	}
 }

@@ -317,6 +317,7 @@ namespace RinGOch.Tests
 		public void TwoChSubjectDatAndPost()
 		{
 			Guid id = Board("2ch互換の板");
+			Assert.Equal("", sjis.GetString(gw.Get("/" + E("雑談") + "/dat/" + id + ".dat").Body));
 			Post(id, "最初の書き込み");
 			Assert.Contains(id + ".dat<>2ch互換の板 (1)", sjis.GetString(gw.Get("/" + E("雑談") + "/subject.txt").Body));
 			Assert.Contains(id + ".dat<>", sjis.GetString(gw.Get("/" + E("すべて") + "/subject.txt").Body));

@@ -93,6 +93,7 @@ namespace RinGOch.Tests
 		public void AttachmentsAreUploadedListedAndFetched()
 		{
 			Guid wiki = gw.CreatePage("添付のあるWiki", WebType.Wiki);
+			Assert.Contains("enctype=\"multipart/form-data\"", gw.Get("/" + wiki + "/attach.p2p?name=").Text);
 			Write(wiki, "Page", "[[#ref(a.txt)]]");
 			Response r = gw.PostMultipart("/" + wiki + "/attach.p2p", new Dictionary<string, string> { { "name", "Page" }, { "sender", "太郎" }, { "trip", "" } },
 				"binary", "a.txt", Encoding.ASCII.GetBytes("hello"));

@@ -109,7 +109,8 @@ namespace RinGOch.HtmlGenerators
 					                 body + "<>");
 					current++;
 				}
-				WebCertificationCache.SetEndGuid(info.GUID, info.Created, posts[posts.Length - 1].GUID, (Guid[])signerrorlist.ToArray(typeof(Guid)));
+				if (posts.Length > 0)
+					WebCertificationCache.SetEndGuid(info.GUID, info.Created, posts[posts.Length - 1].GUID, (Guid[])signerrorlist.ToArray(typeof(Guid)));
 				
 				writer.Close();
 				return builder.ToString();
@@ -180,7 +181,8 @@ namespace RinGOch.HtmlGenerators
 					}
 					current++;
 				}
-				WebCertificationCache.SetEndGuid(info.GUID, info.Created, posts[posts.Length - 1].GUID, (Guid[])signerrorlist.ToArray(typeof(Guid)));
+				if (posts.Length > 0)
+					WebCertificationCache.SetEndGuid(info.GUID, info.Created, posts[posts.Length - 1].GUID, (Guid[])signerrorlist.ToArray(typeof(Guid)));
 				
 				writer.Close();
 				return builder.ToString();

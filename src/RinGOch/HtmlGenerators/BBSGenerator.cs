@@ -489,7 +489,7 @@ namespace RinGOch.HtmlGenerators {
 					num = posts_clone.Length;
 				}
 
-				if (onum > 0 && num > 0 && num <= posts_clone.Length) {
+				if (onum > 0 && num > 0 && num <= posts_clone.Length && onum <= num) {
 					WebPostInfo[] posts = new WebPostInfo[num - onum + 1];
 					Array.Copy(posts_clone, onum - 1, posts, 0, posts.Length);
 					return posts;
