@@ -111,7 +111,7 @@ namespace RinGOch.PostProcessors
                 if (binary != null)
                 {
                     filenameString = Path.GetFileName(param["filename"]);
-                    if (filenameString == null) filenameString = "unknown";
+                    if (string.IsNullOrEmpty(filenameString)) filenameString = "unknown";
                 }
 
                 Guid sGuid = Interface.PostToBbs(info.GUID, param["name"], param["message"], param["trip"], binary, filenameString);
@@ -132,7 +132,7 @@ namespace RinGOch.PostProcessors
                     Replace("%BODY%", HttpUtility.HtmlEncode(param["message"])).
                     Replace("%STYLE%", HttpHtmlGenerator.ReadStyleSheet(@"template\bbs\")).
                     Replace("%CHECK%", "Passed").
-                    Replace("%BINARY%", param["binary64"]).
+                    Replace("%BINARY%", HttpUtility.HtmlEncode(param["binary64"])).
                     Replace("%FILENAME%", HttpUtility.HtmlEncode(param["filename"])).
                     Replace("%RESULT%", "連投制限中");
 
@@ -150,7 +150,7 @@ namespace RinGOch.PostProcessors
                 Replace("%BODY%", HttpUtility.HtmlEncode(param["message"])).
                 Replace("%STYLE%", HttpHtmlGenerator.ReadStyleSheet(@"template\bbs\")).
                 Replace("%CHECK%", "Passed").
-                Replace("%BINARY%", param["binary"]).
+                Replace("%BINARY%", HttpUtility.HtmlEncode(param["binary"])).
                 Replace("%FILENAME%", HttpUtility.HtmlEncode(param["filename"])).
                 Replace("%RESULT%", "内容の確認");
 

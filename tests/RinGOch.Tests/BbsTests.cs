@@ -85,6 +85,11 @@ namespace RinGOch.Tests
 			string html = gw.Get("/" + page + "/").Text;
 			Assert.Contains("<span class=\"signOK\">◆" + trip + "</span>", html);
 			Assert.Contains("<span class=\"signError\">◆認証エラー (" + trip + ")</span>", html);
+
+			// 署名エラーを覚えた後の dat も、認証エラーのまま
+			string dat = Encoding.GetEncoding("shift-jis").GetString(gw.Get("/" + Uri.EscapeDataString("雑談") + "/dat/" + page + ".dat").Body);
+			Assert.Contains("署名者◆" + trip + "<>", dat);
+			Assert.Contains("偽者◆認証エラー<>", dat);
 		}
 
 		[Theory]
@@ -131,9 +136,12 @@ namespace RinGOch.Tests
 			try
 			{
 				Post(page, "一回目");
-				string text = Post(page, "二回目").Text;
+				string text = gw.Post("/" + page + "/", "name=&trip=&message=" + Uri.EscapeDataString("二回目") + "&check=passed&binary64=a%22b").Text;
 				Assert.Contains("連投制限中", text);
 				Assert.Contains("name=\"check\" value=\"Passed\"", text);
+				Assert.Contains("name=\"binary64\" value=\"a&quot;b\"", text);
+				// 確認ページも送られた binary をそのまま書きません
+				Assert.Contains("name=\"binary64\" value=\"a&quot;b\"", gw.Post("/" + page + "/", "name=&trip=&message=x&binary=a%22b").Text);
 				Assert.DoesNotContain("二回目", gw.Get("/" + page + "/").Text);
 			}
 			finally

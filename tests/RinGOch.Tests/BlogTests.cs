@@ -56,6 +56,12 @@ namespace RinGOch.Tests
 			Assert.Contains("初日の本文", gw.Get("/" + blog + "/2024/05/06/index.html").Text);
 			Assert.Contains("初日の本文", gw.Get("/" + blog + "/2024/05/index.html").Text);
 			Assert.Contains("<title>初日の記事</title>", gw.Get("/" + blog + "/index.rdf").Text);
+
+			// 記事ナビの次の記事の題名も HTML のまま書きません
+			PostEntry(blog, null, "2024/05/07", "翌日の<続き>", "翌日の本文");
+			string first = gw.Get(EntryPath(blog, "2024/05/06", "初日の記事")).Text;
+			Assert.Contains("翌日の&lt;続き&gt; &raquo;", first);
+			Assert.DoesNotContain("翌日の<続き>", first);
 		}
 
 		[Fact]

@@ -327,7 +327,7 @@ namespace RinGOch.Tests
 			Assert.Equal("投稿成功", sjis.GetString(r.Body));
 			gw.Post("/test/bbs.cgi", "bbs=x&key=" + id + "&from=&message=" + E("名前の無い書き込み"));
 			string dat = sjis.GetString(gw.Get("/" + E("雑談") + "/dat/" + id + ".dat").Body);
-			Assert.StartsWith("名無し<><>", dat);
+			Assert.Matches("^名無し<><>[^\n]*<>最初の書き込み<>2ch互換の板\r?\n", dat);	// 1行目はスレッドの題名で終わる
 			Assert.Contains("書いた人<><>", dat);
 			Assert.Contains("<>二番目の書き込み<>", dat);
 			Assert.Equal(2, Regex.Matches(dat, "^名無し<><>", RegexOptions.Multiline).Count);

@@ -94,13 +94,13 @@ namespace RinGOch.HtmlGenerators
 			switch (field)
 			{
 				// HTML要素中で使われるためにエンコードされる必要のあるフィールド
-				case "%_title":
+				case "%_title%":
 				case "%_category%":
 				case "%_post_name%":
 				case "%_post_filename%":
 				case "%title%":
-				case "%blog_entry_name":
-				case "%blog_entry_title":
+				case "%blog_entry_name%":
+				case "%blog_entry_title%":
 				case "%blog_file_filename%":
 				case "%blog_comm_form_title%":
 				case "%blog_comm_text%":

@@ -99,6 +99,8 @@ namespace RinGOch.HtmlGenerators
 							else
 								name += "◆" + TextUtility.XmlToTrip(Encoding.ASCII.GetString(post.Trip));
 						}
+						else if (signerrorlist.Contains(post.GUID))
+							name += "◆認証エラー";
 						else 
 							name += "◆" + TextUtility.XmlToTrip(Encoding.ASCII.GetString(post.Trip));
 					}
@@ -106,7 +108,7 @@ namespace RinGOch.HtmlGenerators
 					                 "<><>" +
 					                 HttpUtility.HtmlEncode(post.Posted.ToString()) +
 					                 "<>" +
-					                 body + "<>");
+					                 body + "<>" + (current == 0 ? HttpUtility.HtmlEncode(info.Title) : ""));
 					current++;
 				}
 				if (posts.Length > 0)
@@ -155,6 +157,8 @@ namespace RinGOch.HtmlGenerators
 							else
 								name += "◆" + TextUtility.XmlToTrip(Encoding.ASCII.GetString(post.Trip));
 						}
+						else if (signerrorlist.Contains(post.GUID))
+							name += "◆認証エラー";
 						else 
 							name += "◆" + TextUtility.XmlToTrip(Encoding.ASCII.GetString(post.Trip));
 					}

@@ -110,7 +110,7 @@ namespace RinGOch.HtmlGenerators {
 
 						if (thumb) {
 							byte[] data = SaveThumbnail(resInfo);
-							if (String.Compare(IniMgr.read("Gateway", "SaveThumbnail", Boolean.TrueString), Boolean.TrueString, true) == 0) {
+							if (data.Length > 0 && String.Compare(IniMgr.read("Gateway", "SaveThumbnail", Boolean.TrueString), Boolean.TrueString, true) == 0) {
 								using (FileStream strm = new FileStream(GetThumPath(info, resInfo), FileMode.Create)) {
 									strm.Write(data, 0, data.Length);
 								}

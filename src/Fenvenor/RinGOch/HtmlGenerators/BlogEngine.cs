@@ -970,8 +970,8 @@ namespace RinGOch.HtmlGenerators
 		private string GenerateEntryPageNavigator(BlogData data)
 		{
 			string _navi = _temp_navi;
-			string _FORMAT_NAVI_1 = "<a href=\"&local;%_guid%/%blog_entry_date2%/%blog_entry_title_hash%\">&laquo; %blog_entry_title%</a> | ";
-			string _FORMAT_NAVI_2 = " | <a href=\"&local;%_guid%/%blog_entry_date2%/%blog_entry_title_hash%\">%blog_entry_title% &raquo;</a>";
+			string _FORMAT_NAVI_1 = "<a href=\"&local;%_guid%/%blog_entry_date2%/%blog_entry_title_hash%\">&laquo; <%blog_entry_title%</a> | ";
+			string _FORMAT_NAVI_2 = " | <a href=\"&local;%_guid%/%blog_entry_date2%/%blog_entry_title_hash%\"><%blog_entry_title% &raquo;</a>";
 
 			int pos = Array.IndexOf(_blogData, data);
 			if (pos >= 0 && pos < _blogData.Length - 1)

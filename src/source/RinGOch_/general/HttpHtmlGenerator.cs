@@ -184,8 +184,8 @@ namespace RinGOch
 			if ( replaceLocal )
 				text = ReplaceLocalAddress(text);
 			
-			text = Regex.Replace(text,@"(?<link>(h?ttps?://)(?!ringoch.p2p)(?<addr>[a-zA-Z0-9/_#%&+*:;~?@{}|\[\]\-=,.]+))",
-				"<a target=\"_blank\" href=\"http://${addr}\">${link}</a>", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+			text = Regex.Replace(text,@"(?<link>(h?ttp(?<s>s?)://)(?!ringoch.p2p)(?<addr>[a-zA-Z0-9/_#%&+*:;~?@{}|\[\]\-=,.]+))",
+				"<a target=\"_blank\" href=\"http${s}://${addr}\">${link}</a>", RegexOptions.Multiline | RegexOptions.IgnoreCase);
 			
 			return P2PLinkReplacer.Replace(text);
 		}
