@@ -106,7 +106,7 @@ namespace RinGOch.PostProcessors
                     template2 = TemplateFieldReplacer.ReplaceField(template2, "%TITLE%", "管理マネージャ");
 
                     template2 = TemplateFieldReplacer.ReplaceField(template2, "%BODY%",
-                        "タイトル：" + param["title"] + "<br>GUID：" + guid.ToString() + "<br>のキャッシュを削除しました。"
+                        "タイトル：" + HttpUtility.HtmlEncode(param["title"]) + "<br>GUID：" + guid.ToString() + "<br>のキャッシュを削除しました。"
                         );
 
                     return HttpServerSetting.HtmlEncoding.GetBytes(template2);

@@ -261,8 +261,8 @@ namespace RinGOch {
 					codec = Encoding.GetEncoding( "shift-jis" );
 				}
 				foreach ( string param in parts ) {
-					string[] kv = param.Split( new char[] { '=' } );
-					if ( kv.Length == 2 ) {
+					string[] kv = param.Split( new char[] { '=' }, 2 );
+					if ( kv.Length == 2 && parameter.ContainsKey( HttpUtility.UrlDecode( kv[0], codec ) ) == false ) {
 						parameter.Add( HttpUtility.UrlDecode( kv[0], codec ), HttpUtility.UrlDecode( kv[1], codec ) );
 					}
 				}
@@ -458,15 +458,15 @@ namespace RinGOch {
 			} catch {}
 			
 			int recieved = 0;
-			do {
+			while ( pos < tot_size ) {
 				recieved = sock.Receive( buffer, pos, buffer.Length - pos, SocketFlags.None );
 				if ( recieved == 0 ) {
 					break;
 				} else {
 					pos += recieved;
 				}
-			} while ( pos < tot_size );
-			if ( parameter["_content-type"].StartsWith( "multipart/form-data" ) == true ) {
+			}
+			if ( parameter["_content-type"] != null && parameter["_content-type"].StartsWith( "multipart/form-data" ) == true ) {
 				//マルチパートリクエスト
 				LoadProc( buffer, parameter );
 			} else {
@@ -480,7 +480,7 @@ namespace RinGOch {
 				string[] parts = disaster.Split( new char[] { '&' } );
 				foreach ( string param in parts ) {
 					string[] kv = param.Split( new char[] { '=' }, 2 );
-					if ( kv.Length == 2 ) {
+					if ( kv.Length == 2 && parameter.ContainsKey( HttpUtility.UrlDecode( kv[0], codec ) ) == false ) {
 						parameter.Add( HttpUtility.UrlDecode( kv[0], codec ), HttpUtility.UrlDecode( kv[1], codec ) );
 					}
 				}

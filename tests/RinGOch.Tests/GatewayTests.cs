@@ -111,6 +111,11 @@ namespace RinGOch.Tests
 			string trip = Regex.Match(page, "◆(\\S+)</p>").Groups[1].Value;
 			string key = WebUtility.HtmlDecode(Regex.Match(page, "<textarea[^>]*>(.*)</textarea>").Groups[1].Value);
 			Assert.Equal(TextUtility.XmlToTrip(key), trip);
+			using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
+			{
+				rsa.FromXmlString(key);
+				Assert.Equal(2048, rsa.KeySize);
+			}
 
 			Assert.Contains("◆" + trip, gw.Post("/trip.p2p", "privateKey=" + E(key)).Text);
 			Assert.Contains(trip, Interface.GetTripList());
@@ -235,7 +240,10 @@ namespace RinGOch.Tests
 			Guid wiki = gw.CreatePage("管理するウィキ", WebType.Wiki);
 			Post(wiki, "管理される本文", "管理されるページ");
 			Assert.Contains("manage_wiki.p2p?id=" + wiki, gw.Get("/manage.p2p?id=" + wiki).Text);
-			Assert.Contains("管理されるページ", gw.Get("/manage_wiki.p2p?id=" + wiki).Text);
+			Post(wiki, "太字の本文", "<b>太字</b>のページ");
+			string list = gw.Get("/manage_wiki.p2p?id=" + wiki).Text;
+			Assert.Contains("管理されるページ", list);
+			Assert.Contains("<h3>&lt;b&gt;太字&lt;/b&gt;のページ</h3>", list);
 
 			Guid blog = gw.CreatePage("管理するブログ", WebType.Blog);
 			Response r = gw.Get("/manage.p2p?id=" + blog);
@@ -249,7 +257,7 @@ namespace RinGOch.Tests
 			Guid a = Board("無視する板1"), b = Board("無視する板2"), c = Board("無視する板3"), d = Board("キャッシュを消す板"), e = Board("後で無視する板");
 			Assert.Contains("無視する板1 [" + a + "]<br>を無視リストに追加しました", gw.Post("/ignore.p2p", "guid=" + a + "&title=" + E("無視する板1")).Text);
 			Assert.Contains("無視する板3 [" + c + "]", gw.Post("/ignore.p2p", "guids=" + b + "," + c + "&titles=" + E("無視する板2<>無視する板3")).Text);
-			Assert.Contains("キャッシュを削除しました", gw.Post("/delete.p2p", "guid=" + d + "&title=x").Text);
+			Assert.Contains("タイトル：&lt;b&gt;板&lt;/b&gt;<br>GUID：" + d + "<br>のキャッシュを削除しました", gw.Post("/delete.p2p", "guid=" + d + "&title=" + E("<b>板</b>")).Text);
 			foreach (Guid id in new Guid[] { a, b, c, d })
 				Assert.False(Interface.IsCachedPage(id));
 
@@ -412,6 +420,20 @@ namespace RinGOch.Tests
 			Assert.NotEqual("0", head.Header("Content-Length"));
 			Assert.Empty(head.Body);
 			Assert.Equal(405, gw.Request("DELETE", "/top.html", null, null).Status);
+		}
+
+		[Fact]
+		public void EmptyPostIsAnsweredWhileTheConnectionStaysOpen()
+		{
+			using (TcpClient client = new TcpClient("127.0.0.1", gw.Port))
+			{
+				client.ReceiveTimeout = 5000;
+				byte[] head = Encoding.ASCII.GetBytes("POST /trip.p2p HTTP/1.0\r\nContent-Type: application/x-www-form-urlencoded\r\nContent-Length: 0\r\n\r\n");
+				client.GetStream().Write(head, 0, head.Length);
+				MemoryStream answer = new MemoryStream();
+				client.GetStream().CopyTo(answer);
+				Assert.Contains("登録できませんでした", new Response(answer.ToArray()).Text);
+			}
 		}
 
 		[Fact]

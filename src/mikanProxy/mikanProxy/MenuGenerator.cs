@@ -287,7 +287,7 @@ namespace RinGOch.HtmlGenerators
 			{
 				TimeSpan t=DateTime.Now.Subtract(p.StartTime);
 				temp=temp.Replace("%_ringoch_info_time%",
-					t.Hours.ToString("00") + ":" +
+					((int)t.TotalHours).ToString("00") + ":" +
 					t.Minutes.ToString("00") + ":" +
 					t.Seconds.ToString("00"));
 			}
@@ -313,6 +313,7 @@ namespace RinGOch.HtmlGenerators
 			temp=temp.Replace("%_blog_ver%","1.01");
 			temp=temp.Replace("%_wiki_ver%","1.05");
 
+			p.Dispose();
 			return temp;
 		}
 
@@ -432,7 +433,7 @@ namespace RinGOch.HtmlGenerators
 			if (IsTwoLoop)
 			{
 				temp=HttpHtmlGenerator.ReplaceLocalAddress(temp);
-				temp=temp.Replace("&utcNow;",DateTime.UtcNow.ToString("yyyy-MM-dd hh\\:mm\\:ss"));
+				temp=temp.Replace("&utcNow;",DateTime.UtcNow.ToString("yyyy-MM-dd HH\\:mm\\:ss"));
 			}
 
 			//検索パラメタの取得
@@ -784,7 +785,7 @@ namespace RinGOch.HtmlGenerators
 		#region 画像承認ページ
 		private static byte[] WebImageCertification()
 		{
-			var b=Interface.GenerateCertificationImage();
+			using(var b=Interface.GenerateCertificationImage())
 			using(var stream=new MemoryStream())
 			{
 				b.Save(stream,ImageFormat.Png);
@@ -816,7 +817,7 @@ namespace RinGOch.HtmlGenerators
 
 			string temp=HttpHtmlGenerator.ReadTemplateFile(
 				@"template\gateway\trip.html");
-			using(var rsa = new RSACryptoServiceProvider(384))
+			using(var rsa = new RSACryptoServiceProvider(2048))
 			{
 				temp=temp.Replace("%_privateKey%",
 					HttpUtility.HtmlEncode(rsa.ToXmlString(true)));
@@ -1090,7 +1091,7 @@ namespace RinGOch.HtmlGenerators
 					temp_loop,
 					"%_summary%",summary),
 					"%_date%",info.Update.ToString(
-					"yyyy年MM月dd日 hh時mm分ss秒")),
+					"yyyy年MM月dd日 HH時mm分ss秒")),
 					"%_title%",info.Title + " [" + count.ToString() + "レスヒット]"),
 					"%_url%",_local+info.GUID.ToString()+ "/" +
 					resList.ToString().TrimEnd(',')));
@@ -1139,7 +1140,7 @@ namespace RinGOch.HtmlGenerators
 						+ "...<br />");
 					res=TemplateFieldReplacer.ReplaceField(res,
 						"%_date%",
-						info.Update.ToString("yyyy年MM月dd日 hh時mm分ss秒"));
+						info.Update.ToString("yyyy年MM月dd日 HH時mm分ss秒"));
 					res=TemplateFieldReplacer.ReplaceField(res,
 						"%_title%",
 						info.Title + " 「" + wikiname + "」");

@@ -214,12 +214,12 @@ namespace RinGOch.HtmlGenerators
                 _ret.Append(loop.Substring(0, loop.IndexOf("<!--BEGIN LOOP-->")));
                 foreach (WebPostInfo postInfo in infos)
                 {
-                    if (postInfo.FileName.Equals(wikiName))
+                    if (wikiName.Equals(postInfo.FileName))
                     {
                         _ret.Append(TemplateFieldReplacer.ReplaceCommonPostFields(TemplateFieldReplacer.ReplaceCommonHeaderFields(_loop, info), postInfo));
                     }
                 }
-                _ret = _ret.Replace("%WIKINAME%", (wikiName == "" ? "FrontPage" : wikiName)).Replace("%ENC_WIKINAME%", HttpUtility.UrlEncode(wikiName));
+                _ret = _ret.Replace("%WIKINAME%", HttpUtility.HtmlEncode(wikiName == "" ? "FrontPage" : wikiName)).Replace("%ENC_WIKINAME%", HttpUtility.UrlEncode(wikiName));
                 _ret.Append(loop.Substring(loop.IndexOf("<!--END LOOP-->") + "<!--END LOOP-->".Length));
                 ret.Append(_ret.ToString());
             }
