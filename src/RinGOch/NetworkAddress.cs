@@ -67,7 +67,7 @@ namespace RinGOch
 					return true;
 				}
 
-				if (a[0] == 169)
+				if (a[0] == 169 && a[1] == 254)
 				{
 					return true;
 				}
