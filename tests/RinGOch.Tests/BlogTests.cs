@@ -80,6 +80,21 @@ namespace RinGOch.Tests
 		}
 
 		[Fact]
+		public void HtmlEntryKeepsOnlyQuotedAttributesWithPlainLinks()
+		{
+			Guid blog = gw.CreatePage("HTMLのブログ", WebType.Blog);
+			PostEntry(blog, null, "2024/05/06", "HTMLの記事", "@html<b title=a\"b>引用</b><a href=\"http://example.com/\">外</a>"
+				+ "<a href=\"&#109;ailto:a@example.com\">宛先</a><form action=\"mailto:a@example.com\"></form><div background=\"mailto:a@example.com\">面</div>"
+				+ "<meta http-equiv=\"refresh\" content=\"5; url=mailto:a@example.com\"><span style=\"font-family: evevalal\">字</span>"
+				+ "<span style=\"background: url(http://example.com/a.png)\">絵</span>");
+
+			string entry = gw.Get(EntryPath(blog, "2024/05/06", "HTMLの記事")).Text;
+			Assert.Contains("<b title=\"a&quot;b\">引用</b><a href=\"http://example.com/\">外</a>", entry);
+			Assert.Contains("<a>宛先</a><form></form><div>面</div><meta http-equiv=\"refresh\"><span style=\"font-family: \">字</span>", entry);
+			Assert.Contains("<span style=\"background: url(&quot;http://example.com/a.png&quot;)\">絵</span>", entry);
+		}
+
+		[Fact]
 		public void CommentAndLocalTrackbackAreShownUnderTheEntry()
 		{
 			Guid to = gw.CreatePage("受けるブログ", WebType.Blog);

@@ -19,6 +19,8 @@ namespace RinGOch.HtmlGenerators
             VaildUriScheme.Add("src", null);
             VaildUriScheme.Add("href", null);
             VaildUriScheme.Add("cite", null);
+            VaildUriScheme.Add("action", null);
+            VaildUriScheme.Add("background", null);
             VaildElements = new Hashtable();
             VaildElements.Add("a", new ValidElementDadta("a", "href", "name", "target"));
             VaildElements.Add("abbr", new ValidElementDadta("abbr"));
@@ -186,7 +188,7 @@ namespace RinGOch.HtmlGenerators
                 if (validState.IsVaildAttribute(attName.ToLower()) && IsValidUriScheme(attName.ToLower(), attValue.ToLower()))
                 {
                     CheckStyle(attName, ref attValue);
-                    attparams += attName.ToLower() + "=\"" + attValue + "\" ";
+                    attparams += attName.ToLower() + "=\"" + attValue.Replace("\"", "&quot;") + "\" ";
                 }
             }
 
@@ -209,15 +211,22 @@ namespace RinGOch.HtmlGenerators
 
         private static bool IsValidUriScheme(string url)
         {
+            url = HttpUtility.UrlDecode(HttpUtility.HtmlDecode(url));
             if (Regex.IsMatch(url, _InvalidPathPattern)) { return false; }
             if (url.StartsWith("http://") || url.StartsWith("https://") || url.StartsWith("ftp://")) { return true; }
             if (url.StartsWith("files/")) { return true; }
-            if (url.StartsWith("&") || url.StartsWith("%")) { return true; }
+            if (url.StartsWith("&local;") || url.StartsWith("%")) { return true; }
             return false;
         }
 
         private static bool IsValidUriScheme(string attName, string attValue)
         {
+            if (attName == "content")
+            {
+                // meta refresh の秒数に続く URL
+                Match refresh = Regex.Match(HttpUtility.HtmlDecode(attValue), @"^\s*[\d.]+\s*[;,\s]\s*(url\s*=\s*)?[""']?(?<url>[^""']+)");
+                return !refresh.Success || IsValidUriScheme(refresh.Groups["url"].Value);
+            }
             if (!VaildUriScheme.ContainsKey(attName)) { return true; }
             return IsValidUriScheme(attValue);
         }
@@ -225,7 +234,12 @@ namespace RinGOch.HtmlGenerators
         public static string CancelDangerCSS(string css)
         {
             css = Regex.Replace(css, @"\\[^'""\{};:\(\)\#A\*]{1}", "", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-            css = Regex.Replace(css, @"javascript|vbscript|@import|cookie|eval|expression|behavior|behaviour|binding|include-source|@i", "", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            string removed;
+            do
+            {
+                removed = css;
+                css = Regex.Replace(css, @"javascript|vbscript|@import|cookie|eval|expression|behavior|behaviour|binding|include-source|@i", "", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            } while (css != removed);
             css = Regex.Replace(css, @"url\s*\((""(?<url>[^""]*)""\s*\)|(?<url>[^\)]*)\))", new MatchEvaluator(MatchCssUrlEvaluator), RegexOptions.IgnoreCase | RegexOptions.Singleline);
             css = css.Replace("<", "&lt;").Replace(">", "&gt;");
             return css;
@@ -244,7 +258,7 @@ namespace RinGOch.HtmlGenerators
         public static string GetCookieValue(string cookie, string name)
         {
             if (cookie == null) { cookie = ""; }
-            Match match = Regex.Match(cookie, name + "=" + "(?<value>[^;]*)");
+            Match match = Regex.Match(cookie, @"(^|;)\s*" + Regex.Escape(name) + "=" + "(?<value>[^;]*)");
             if (match.Groups["value"].Success)
             {
                 return match.Groups["value"].Value;
