@@ -150,7 +150,7 @@ namespace RinGOch.HtmlGenerators
 
 									// Local TrackBack
 									WebHeaderInfo ref_info = WebCacheReader.ReadHeader(guid);
-									if (info == null) throw new Exception();
+									if (ref_info == null) throw new Exception();
 
 									StringDictionary p = new StringDictionary();
 									p.Add("title", param["title"]);
@@ -200,7 +200,7 @@ namespace RinGOch.HtmlGenerators
 
 				param["author"] = param["author"].Trim();
 				if (param["author"] == "") param["author"] = "名無し";
-				if (param["text"].Length > 2000) param["text"] = param["text"].Substring(0, 1000);
+				if (param["text"].Length > 2000) param["text"] = param["text"].Substring(0, 2000);
 				Interface.PostToBbs(info.GUID, param["author"], param["text"], param["trip"], null, param["date"] + '\0' + param["title"]);
 				ReadCache.Clear(info.GUID);
 				throw new HttpException(302, "Found", "Location", date.ToString(@"yyyy\/MM\/dd\/") + BlogData.GetTitleHash(param["title"]) + "#comments");
@@ -1229,7 +1229,7 @@ namespace RinGOch.HtmlGenerators
 			StringBuilder _page = new StringBuilder();
 
 			// 本文
-			_page.Append("<h2 class=\"alltrackbacks\">すべてのトラックバック</h1>");
+			_page.Append("<h2 class=\"alltrackbacks\">すべてのトラックバック</h2>");
 
 			DateTime date = DateTime.MaxValue;
 			foreach (BlogTrackbackData trackback in _blogTrackbacks)
@@ -1827,7 +1827,7 @@ namespace RinGOch.HtmlGenerators
 						if ((date.Day - 1) / 7 == 2 && date.DayOfWeek == DayOfWeek.Monday) return "敬老の日";
 						if (date.DayOfWeek == DayOfWeek.Tuesday)
 						{
-							if (IsAutumnalEquinoxDay(date.AddDays(-1))) return "国民の休日";
+							if (IsAutumnalEquinoxDay(date.AddDays(1))) return "国民の休日";
 						}
 					}
 					else if (date.Year >= 1966 && date.Day == 15)
@@ -1878,7 +1878,7 @@ namespace RinGOch.HtmlGenerators
 				{
 					return (date.Day == (int)((double)20.8431 + 0.242194 * (date.Year - 1980) - (date.Year - 1980) / 4));
 				}
-				else if (date.Year == 2150)
+				else if (date.Year <= 2150)
 				{
 					return (date.Day == (int)((double)21.851 + 0.242194 * (date.Year - 1980) - (date.Year - 1980) / 4));
 				}
@@ -2347,6 +2347,7 @@ namespace RinGOch.HtmlGenerators
 					return GeneratePostError("削除する記事がありません", info);
 				case "3":
 					// コメントの削除
+					array.Clear();
 					foreach (DictionaryEntry o in param)
 					{
 						if (((string)o.Key).StartsWith("del_"))
@@ -2649,7 +2650,7 @@ namespace RinGOch.HtmlGenerators
 				{
 					hitRes++;
 					string temptemp = TemplateFieldReplacer.ReplaceField(temp_loop, "%_summary%", "..." + HttpUtility.HtmlEncode(entryMatch.Groups["summary"].Value) + "...<br />");
-					temptemp = TemplateFieldReplacer.ReplaceField(temptemp, "%_date%", blogAndComms.Posted.ToString("yyyy年MM月dd日 hh時mm分ss秒"));
+					temptemp = TemplateFieldReplacer.ReplaceField(temptemp, "%_date%", blogAndComms.Posted.ToString("yyyy年MM月dd日 HH時mm分ss秒"));
 					temptemp = TemplateFieldReplacer.ReplaceField(temptemp, "%_title%", info.Title + " 「" + blogAndComms.Title + "」");
 					temptemp = TemplateFieldReplacer.ReplaceField(temptemp, "%_url%", local + info.GUID.ToString() + blogAndComms.Date.ToString(@"\/yyyy\/MM\/dd\/") + blogAndComms.TitleHash);
 					temp.Append(temptemp);
@@ -2672,7 +2673,7 @@ namespace RinGOch.HtmlGenerators
 						{
 							hitRes++;
 							string temptemp = TemplateFieldReplacer.ReplaceField(temp_loop, "%_summary%", "..." + HttpUtility.HtmlEncode(match.Groups["summary"].Value) + "...<br />");
-							temptemp = TemplateFieldReplacer.ReplaceField(temptemp, "%_date%", comm.Posted.ToString("yyyy年MM月dd日 hh時mm分ss秒"));
+							temptemp = TemplateFieldReplacer.ReplaceField(temptemp, "%_date%", comm.Posted.ToString("yyyy年MM月dd日 HH時mm分ss秒"));
 							if (comm.Trip == null)
 								temptemp = TemplateFieldReplacer.ReplaceField(temptemp, "%_title%", comm.Name);
 							else
@@ -2688,7 +2689,7 @@ namespace RinGOch.HtmlGenerators
 						{
 							// 必ず表示されるように
 							string temptemp = TemplateFieldReplacer.ReplaceField(temp_loop, "%_summary%", "");
-							temptemp = TemplateFieldReplacer.ReplaceField(temptemp, "%_date%", blogAndComms.Posted.ToString("yyyy年MM月dd日 hh時mm分ss秒"));
+							temptemp = TemplateFieldReplacer.ReplaceField(temptemp, "%_date%", blogAndComms.Posted.ToString("yyyy年MM月dd日 HH時mm分ss秒"));
 							temptemp = TemplateFieldReplacer.ReplaceField(temptemp, "%_title%", info.Title + " 「" + blogAndComms.Title + "」");
 							temptemp = TemplateFieldReplacer.ReplaceField(temptemp, "%_url%", local + info.GUID.ToString() + blogAndComms.Date.ToString(@"\/yyyy\/MM\/dd\/") + blogAndComms.TitleHash);
 							temp.Append(temptemp);
