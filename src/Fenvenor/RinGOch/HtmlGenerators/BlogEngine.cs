@@ -2295,6 +2295,7 @@ namespace RinGOch.HtmlGenerators
 					return GeneratePostError(temp, info);
 				case "2":
 					// 本文の削除
+					array.Clear();
 	
 					// 残しておくポスト一覧
 					ArrayList deletePost = new ArrayList();
