@@ -202,7 +202,7 @@ namespace RinGOch.HtmlGenerators {
                     footer = TemplateFieldReplacer.ReplaceWikiFields(footer, info, wpi, accepted_posts).Replace("&ver;", "1.05").Replace("&d;",
                         DateTime.Now.ToString("yyyyMMddHHmmss")).
                         Replace("&time;", (DateTime.Now - time).TotalSeconds.ToString("0.00"));
-                    return header + wpi.WikiName + "はロック中のため編集できません" + footer;
+                    return header + HttpUtility.HtmlEncode(wpi.WikiName) + "はロック中のため編集できません" + footer;
                 }
             }
             if (triplist.Equals("")) {

@@ -17,7 +17,7 @@ namespace RinGOch.WikiEngine
         public static string Transform(string contents)
         {
             string patternCode = @"^&lt;code lang=&quot;(?<lang>[^&]+?)&quot;" +
-                "&gt;(?<source>(.|\\s)+?)&lt;/code&gt;";
+                "&gt;(?<source>[\\s\\S]+?)&lt;/code&gt;";
             return Regex.Replace(contents, patternCode,
                 new MatchEvaluator(CodeReplacer), RegexOptions.Multiline);
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using RinGOch;
 using RinGOch.HtmlGenerators;
 using RinGOch.WikiEngine;
@@ -28,6 +29,22 @@ namespace RinGOch.Tests
 			Assert.Contains("<div class=\"arrange_center\">\nmid\n</div>", html);
 			Assert.Contains("<hr />", html);
 			Assert.Contains("<p>\npara1\npara2\n</p>\n<p>\npara3\n</p>", html);
+		}
+
+		[Fact]
+		public void IncludesImagesEscapesAndCodeBlocksRenderAndEnd()
+		{
+			var header = new WebHeaderInfo(Guid.NewGuid(), WebType.Wiki, "t", "雑談", null, DateTime.Now, DateTime.Now, 1, 0, null);
+			Func<string, string, WebPostInfo> page = (name, body) => new WebPostInfo("", body, DateTime.Now, Guid.NewGuid(), null, null, name, null);
+			WebPostInfo a = page("A", "[[#include(B)]]");
+			WebPostInfo[] posts = { a, page("B", "[[#include(C)]]"), page("C", "[[#include(A)]]") };
+			Func<string, string> html = text => Engine.Transform(text, header, posts, a);
+
+			Assert.Contains("無限ループ", html(a.Body));
+			Assert.Contains("<img src=\"a.png\" />", html("[[#img(a.png)]]"));
+			Assert.Contains("docs or ''x''", html("see http://example.com/~~docs~~ or ~~''x''~~"));
+			// 閉じられないcodeタグは待たずに終わる
+			Assert.True(Task.Run(() => html("<code lang=\"csharp\">\n" + new string(' ', 60) + "int x;")).Wait(10000));
 		}
 
 		[Fact]

@@ -63,14 +63,17 @@ namespace RinGOch.Tests
 		{
 			Guid wiki = gw.CreatePage("鍵のかかるWiki", WebType.Wiki);
 			WebHeaderInfo info = (WebHeaderInfo)Interface.ReadCachedWebHeader(wiki);
-			Write(wiki, "Page", "管理人の本文", TextUtility.XmlToTrip(Encoding.ASCII.GetString(info.Trip)));
+			string trip = TextUtility.XmlToTrip(Encoding.ASCII.GetString(info.Trip));
+			Write(wiki, "Page", "管理人の本文", trip);
 			Write(wiki, "Page", "他人の本文");
+			Write(wiki, "<b>鍵</b>", "管理人の本文", trip);
 			Assert.Contains("管理人の本文", gw.Get("/" + wiki + "/wiki.p2p?name=Page").Text);
 
 			// 管理鍵の無いノードからは編集できない
 			gw.WithoutManagerKey(wiki, delegate
 			{
 				Assert.Contains("ロック中のため編集できません", gw.Get("/" + wiki + "/edit.p2p?name=Page").Text);
+				Assert.Contains("&lt;b&gt;鍵&lt;/b&gt;はロック中", gw.Get("/" + wiki + "/edit.p2p?name=" + E("<b>鍵</b>")).Text);
 			});
 		}
 
@@ -120,6 +123,10 @@ namespace RinGOch.Tests
 			int comment = html.IndexOf("こんにちは");
 			Assert.True(comment > html.IndexOf("value=\"c1\""));
 			Assert.True(comment < html.IndexOf("value=\"c2\""));
+
+			// 埋め込みの無いコメントの#refはhttp等か相対のリンクだけ
+			gw.Post("/" + wiki + "/wiki.p2p", "id=c1&comment=" + E("[[#ref(data:text/plain,hello)]]") + "&sender=" + E("花子") + "&wikiname=Page");
+			Assert.DoesNotContain("href=\"data:", gw.Get("/" + wiki + "/wiki.p2p?name=Page").Text);
 		}
 
 		[Fact]

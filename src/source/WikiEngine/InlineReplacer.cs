@@ -32,7 +32,7 @@ namespace RinGOch.WikiEngine
 		public const string EMBEDDED_NAME
 			= @"(?=\[\[[^\[])\[\[(#[^\]]+?)(?![^\]]\]\])\]\]";
 
-		private const string ESCAPED_WORD = "@escapedWord@";
+		private const string ESCAPED_WORD = "\uE000escapedWord\uE000";
 
 		//XHTML EMBEDDING でHTMLをDBにぶち込む際に問題となる
 		//"とか<とか>はエスケープされない。
@@ -59,6 +59,8 @@ namespace RinGOch.WikiEngine
 		private string linkTarget;
 
 		private Queue escapedWords = new Queue();
+		[ThreadStatic]
+		private static ArrayList includingNames;
 		private WebPostInfo[] wikiPosts;
 		private WebPostInfo wikiDisplaying;
 		private WebHeaderInfo wikiHeader;
@@ -376,11 +378,17 @@ namespace RinGOch.WikiEngine
 				WebPostInfo reference = WikiGenerator.GetNewestWikiName(wikiPosts,wikiHeader,name,Guid.Empty);
 				
 				if ( reference != null ) {
-					if( name == wikiDisplaying.FileName || reference.Body.IndexOf("[[#include(" + wikiDisplaying.FileName + ")]]") >= 0 )
+					if ( includingNames == null ) includingNames = new ArrayList();
+					if( name == wikiDisplaying.FileName || includingNames.Contains(reference.WikiName) || reference.Body.IndexOf("[[#include(" + wikiDisplaying.FileName + ")]]") >= 0 )
 					return "#includeエラー：無限ループが発生しています。至急修正してください";
 					string flesh = reference.Body;
 					
-					reference.Body = Engine.Transform(reference.Body,wikiHeader,wikiPosts,reference);
+					includingNames.Add(wikiDisplaying.WikiName);
+					try {
+						reference.Body = Engine.Transform(reference.Body,wikiHeader,wikiPosts,reference);
+					}finally {
+						includingNames.RemoveAt(includingNames.Count - 1);
+					}
 					template = TemplateFieldReplacer.ReplaceWikiFields(template,this.wikiHeader,reference,null);
 
 					reference.Body = flesh;
@@ -425,7 +433,7 @@ namespace RinGOch.WikiEngine
 						return "<img src=\"" + found.GUID.ToString()
 							+ "\\" + para + "\" />";
 					}else {
-						return "<img src=\"" + adrs.Replace("\"","") + "\" />";
+						return "<img src=\"" + para + "\" />";
 					}
 				}else
 				if ( BlogMode ) {
@@ -463,6 +471,8 @@ namespace RinGOch.WikiEngine
 						+ HttpUtility.HtmlEncode(System.IO.Path.GetFileName(para)) + "</a>";
 				}
 				
+				if ( !Regex.IsMatch(para,@"^((https?|ftp|news):|[^:/?#]*([/?#]|$))",RegexOptions.IgnoreCase) )
+					return adrs;
 				return "<a href=\"" + para
 					+ "\">"
 					+ HttpUtility.HtmlEncode(System.IO.Path.GetFileName(para)) + "</a>";
@@ -503,7 +513,7 @@ namespace RinGOch.WikiEngine
 						if ( !current.WikiName.StartsWith("\0", StringComparison.Ordinal) ) {
 						
 							if ( !current.Posted.Date.Equals(beforeDate) ) {
-								if ( j > 0 ) sb.Append(t3);
+								if ( startedTableGenerating ) sb.Append(t3);
 								sb.Append(t1.Replace("%_newest_date%",current.Posted.ToString("yyyy-MM-dd")));
 								startedTableGenerating = true;
 								beforeDate = current.Posted.Date;
