@@ -111,6 +111,7 @@ namespace RinGOch.HtmlGenerators
 				case "%blog_track_title%":
 				case "%blog_track_entry%":
 				case "%_wikiname%":
+				case "%search%":
 					return result;
 
 				default:
