@@ -13,7 +13,7 @@ using Xunit;
 
 namespace RinGOch.Tests
 {
-	// B1 view, B2 post, B3 attachments, B4 abon, B5 a page not in the cache
+	// view, post, attachments, abon, a page not in the cache
 	[Collection("gateway")]
 	public class BbsTests
 	{

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace RinGOch.Tests
 {
-	// L1 reading, L2 writing, L3 comments and trackbacks, L4 blogmgr.p2p, and the posting rules
+	// reading, writing, comments and trackbacks, blogmgr.p2p, and the posting rules
 	[Collection("gateway")]
 	public class BlogTests
 	{

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace RinGOch.Tests
 {
-	// G1 index, G6 page creation
+	// index, page creation
 	[Collection("gateway")]
 	public class GatewayStartTests
 	{

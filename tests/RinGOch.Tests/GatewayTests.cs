@@ -11,7 +11,7 @@ using Xunit;
 
 namespace RinGOch.Tests
 {
-	// G2-G19: the gateway pages without a page GUID, and the server rules
+	// the gateway pages without a page GUID, and the server rules
 	[Collection("gateway")]
 	public class GatewayTests
 	{
@@ -44,7 +44,7 @@ namespace RinGOch.Tests
 			return gw.CreatePage(title, WebType.TextOnlyBoard);
 		}
 
-		#region G2-G5 top, menu, list, rdf
+		#region top, menu, list, rdf
 		[Fact]
 		public void TopShowsInfoAndUpdatedPages()
 		{
@@ -103,7 +103,7 @@ namespace RinGOch.Tests
 		}
 		#endregion
 
-		#region G7-G11 trip, search, export, threadinfo, all_threads
+		#region trip, search, export, threadinfo, all_threads
 		[Fact]
 		public void TripIsMadeAndStored()
 		{
@@ -181,7 +181,7 @@ namespace RinGOch.Tests
 		}
 		#endregion
 
-		#region G12-G14 cache tools, xml, files
+		#region cache tools, xml, files
 		[Fact]
 		public void CacheToolsDropDamagedCaches()
 		{
@@ -211,7 +211,7 @@ namespace RinGOch.Tests
 		}
 		#endregion
 
-		#region G15-G16 manage, ignore, delete
+		#region manage, ignore, delete
 		[Fact]
 		public void ManageListsAndChangesManagedPages()
 		{
@@ -267,7 +267,7 @@ namespace RinGOch.Tests
 		}
 		#endregion
 
-		#region G17-G18 chat, 2ch
+		#region chat, 2ch
 		[Fact]
 		public void ChatPostsShowsAndServesIcons()
 		{
@@ -343,7 +343,7 @@ namespace RinGOch.Tests
 		}
 		#endregion
 
-		#region G19 server rules
+		#region server rules
 		[Fact]
 		public void BasicAuthenticationAnswers401()
 		{

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace RinGOch.Tests
 {
-	// W1 view, W2 edit, W3 list/history, W4 attachments, W5 comments, and the wiki manage pages
+	// view, edit, list/history, attachments, comments, and the wiki manage pages
 	[Collection("gateway")]
 	public class WikiTests
 	{
