@@ -900,39 +900,39 @@ namespace RinGOch.HtmlGenerators
 				}
 			}
 
-			DateTime next = date.Date, prev = date.Date;
+			DateTime older = date.Date, newer = date.Date;
 			if (i >= 0)
 			{
 				for (int j = i; j < _blogData.Length; j++)
 				{
-					if (next != _blogData[j].Date.Date)
+					if (older != _blogData[j].Date.Date)
 					{
-						next = _blogData[j].Date;
+						older = _blogData[j].Date;
 						break;
 					}
 				}
 				for (int j = i; j >= 0; j--)
 				{
-					if (prev != _blogData[j].Date.Date)
+					if (newer != _blogData[j].Date.Date)
 					{
-						prev = _blogData[j].Date;
+						newer = _blogData[j].Date;
 						break;
 					}
 				}
 			}
 
-			if (next != date.Date)
+			if (older != date.Date)
 			{
-				_navi = _navi.Replace("&prev;", ReplaceBaseTemplate(ReplaceBlogDate(_FORMAT_NAVI_1, next), _header));
+				_navi = _navi.Replace("&prev;", ReplaceBaseTemplate(ReplaceBlogDate(_FORMAT_NAVI_1, older), _header));
 			}
 			else
 			{
 				_navi = _navi.Replace("&prev;", "");
 			}
 
-			if (prev != date.Date)
+			if (newer != date.Date)
 			{
-				_navi = _navi.Replace("&next;", ReplaceBaseTemplate(ReplaceBlogDate(_FORMAT_NAVI_2, prev), _header));
+				_navi = _navi.Replace("&next;", ReplaceBaseTemplate(ReplaceBlogDate(_FORMAT_NAVI_2, newer), _header));
 			}
 			else
 			{
