@@ -598,11 +598,11 @@ namespace RinGOch.HtmlGenerators
 			_blogs.Sort(new BlogPostedDateComparer(-1));
 			for (i = 0; i < _blogs.Count - 1; i++)
 			{
-				BlogData check = (BlogData)_blogs[i];
+				BlogData newer = (BlogData)_blogs[i];
 				for (int j = i + 1; j < _blogs.Count; j++)
 				{
-					BlogData check2 = (BlogData)_blogs[j];
-					if (check2.Date.Date == check.Date.Date && check2.Title == check.Title)
+					BlogData older = (BlogData)_blogs[j];
+					if (older.Date.Date == newer.Date.Date && older.Title == newer.Title)
 					{
 						_blogs.RemoveAt(j);
 						j--;
@@ -618,11 +618,11 @@ namespace RinGOch.HtmlGenerators
 			_mgr.Sort(new BlogPostedDateComparer(-1));
 			for (i = 0; i < _mgr.Count - 1; i++)
 			{
-				BlogMgrData check = (BlogMgrData)_mgr[i];
+				BlogMgrData newer = (BlogMgrData)_mgr[i];
 				for (int j = i + 1; j < _mgr.Count; j++)
 				{
-					BlogMgrData check2 = (BlogMgrData)_mgr[j];
-					if (check2.Title == check.Title)
+					BlogMgrData older = (BlogMgrData)_mgr[j];
+					if (older.Title == newer.Title)
 					{
 						_mgr.RemoveAt(j);
 						j--;
@@ -634,11 +634,11 @@ namespace RinGOch.HtmlGenerators
 			_trackbacks.Sort(new BlogPostedDateComparer(-1));
 			for (i = 0; i < _trackbacks.Count - 1; i++)
 			{
-				BlogTrackbackData check = (BlogTrackbackData)_trackbacks[i];
+				BlogTrackbackData newer = (BlogTrackbackData)_trackbacks[i];
 				for (int j = i + 1; j < _trackbacks.Count; j++)
 				{
-					BlogTrackbackData check2 = (BlogTrackbackData)_trackbacks[j];
-					if (check2.Date.Date == check.Date.Date && check2.URL == check.URL)
+					BlogTrackbackData older = (BlogTrackbackData)_trackbacks[j];
+					if (older.Date.Date == newer.Date.Date && older.URL == newer.URL)
 					{
 						_trackbacks.RemoveAt(j);
 						j--;
@@ -650,11 +650,11 @@ namespace RinGOch.HtmlGenerators
 			_files.Sort(new BlogPostedDateComparer(-1));
 			for (i = 0; i < _files.Count - 1; i++)
 			{
-				BlogFileData check = (BlogFileData)_files[i];
+				BlogFileData newer = (BlogFileData)_files[i];
 				for (int j = i + 1; j < _files.Count; j++)
 				{
-					BlogFileData check2 = (BlogFileData)_files[j];
-					if (check2.FileName.ToLower() == check.FileName.ToLower())
+					BlogFileData older = (BlogFileData)_files[j];
+					if (older.FileName.ToLower() == newer.FileName.ToLower())
 					{
 						_files.RemoveAt(j);
 						j--;
