@@ -2414,13 +2414,13 @@ namespace RinGOch.HtmlGenerators
 					}
 
 					// 鍵を新しくする
-					string tempFile = "";
-					if (ExistsManageKey(Encoding.ASCII.GetString(info.Trip), out tempFile))
+					string privateKey = "";
+					if (ExistsManageKey(Encoding.ASCII.GetString(info.Trip), out privateKey))
 					{
-						byte[] pass = BlogKeyData.Encode(Encoding.ASCII.GetBytes(tempFile), param["user"] + ":" + param["pass"]);
+						byte[] encryptedKey = BlogKeyData.Encode(Encoding.ASCII.GetBytes(privateKey), param["user"] + ":" + param["pass"]);
 
 						string tripName = CopyTempTrip(Encoding.ASCII.GetString(info.Trip), info.GUID, param, info, keys);
-						Guid keyId = Interface.PostToBbs(info.GUID, "", "", TextUtility.XmlToTrip(Encoding.ASCII.GetString(info.Trip)), pass, "key");
+						Guid keyId = Interface.PostToBbs(info.GUID, "", "", TextUtility.XmlToTrip(Encoding.ASCII.GetString(info.Trip)), encryptedKey, "key");
 
 						try
 						{
