@@ -2337,12 +2337,12 @@ namespace RinGOch.HtmlGenerators
 					if (array.Count > 0)
 					{
 						string del = Interface.ManagePage(info.GUID, info.Title, info.Category, (Guid[])array.ToArray(typeof(Guid)));
-						int count2 = array.Count;
+						int postCount = array.Count;
 						deletePost.Clear();
 						deletePost = null;
 
 						if (del == null || del == "")
-							return GeneratePostError("管理更新完了。" + count + "エントリー、" + count2 + "ポスト削除しました。", info);
+							return GeneratePostError("管理更新完了。" + count + "エントリー、" + postCount + "ポスト削除しました。", info);
 						return GeneratePostError(del, info);
 					}
 					return GeneratePostError("削除する記事がありません", info);
@@ -2459,10 +2459,10 @@ namespace RinGOch.HtmlGenerators
 					if (array.Count > 0)
 					{
 						string del = Interface.ManagePage(info.GUID, info.Title, info.Category, (Guid[])array.ToArray(typeof(Guid)));
-						int count2 = array.Count;
+						int postCount = array.Count;
 						
 						if (del == null || del == "")
-							return GeneratePostError("管理更新完了。" + fcount + "個のファイル、" + count2 + "ポストを削除しました。", info);
+							return GeneratePostError("管理更新完了。" + fcount + "個のファイル、" + postCount + "ポストを削除しました。", info);
 						else
 							return GeneratePostError(del, info);
 					}
@@ -2518,12 +2518,12 @@ namespace RinGOch.HtmlGenerators
 				}
 			}
 
-			string del2 = Interface.ManagePage(info.GUID, info.Title, info.Category, (Guid[])array.ToArray(typeof(Guid)));
-			int count3 = array.Count;
+			string result = Interface.ManagePage(info.GUID, info.Title, info.Category, (Guid[])array.ToArray(typeof(Guid)));
+			int total = array.Count;
 			
-			if (del2 == null || del2 == "")
-				return GeneratePostError("管理更新完了。計" + count3 + "ポストを削除しました。", info);
-			return GeneratePostError(del2, info);
+			if (result == null || result == "")
+				return GeneratePostError("管理更新完了。計" + total + "ポストを削除しました。", info);
+			return GeneratePostError(result, info);
 		}
 
 		private static void RemovePost(ArrayList list, Guid id)
