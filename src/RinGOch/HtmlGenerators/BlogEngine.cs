@@ -2650,11 +2650,11 @@ namespace RinGOch.HtmlGenerators
 				if (entryMatch.Success)
 				{
 					hitRes++;
-					string temptemp = TemplateFieldReplacer.ReplaceField(temp_loop, "%_summary%", "..." + HttpUtility.HtmlEncode(entryMatch.Groups["summary"].Value) + "...<br />");
-					temptemp = TemplateFieldReplacer.ReplaceField(temptemp, "%_date%", blogAndComms.Posted.ToString("yyyy年MM月dd日 HH時mm分ss秒"));
-					temptemp = TemplateFieldReplacer.ReplaceField(temptemp, "%_title%", info.Title + " 「" + blogAndComms.Title + "」");
-					temptemp = TemplateFieldReplacer.ReplaceField(temptemp, "%_url%", local + info.GUID.ToString() + blogAndComms.Date.ToString(@"\/yyyy\/MM\/dd\/") + blogAndComms.TitleHash);
-					temp.Append(temptemp);
+					string item = TemplateFieldReplacer.ReplaceField(temp_loop, "%_summary%", "..." + HttpUtility.HtmlEncode(entryMatch.Groups["summary"].Value) + "...<br />");
+					item = TemplateFieldReplacer.ReplaceField(item, "%_date%", blogAndComms.Posted.ToString("yyyy年MM月dd日 HH時mm分ss秒"));
+					item = TemplateFieldReplacer.ReplaceField(item, "%_title%", info.Title + " 「" + blogAndComms.Title + "」");
+					item = TemplateFieldReplacer.ReplaceField(item, "%_url%", local + info.GUID.ToString() + blogAndComms.Date.ToString(@"\/yyyy\/MM\/dd\/") + blogAndComms.TitleHash);
+					temp.Append(item);
 					if (!hit)
 					{
 						hit = true;
@@ -2673,14 +2673,14 @@ namespace RinGOch.HtmlGenerators
 						if (match.Success)
 						{
 							hitRes++;
-							string temptemp = TemplateFieldReplacer.ReplaceField(temp_loop, "%_summary%", "..." + HttpUtility.HtmlEncode(match.Groups["summary"].Value) + "...<br />");
-							temptemp = TemplateFieldReplacer.ReplaceField(temptemp, "%_date%", comm.Posted.ToString("yyyy年MM月dd日 HH時mm分ss秒"));
+							string item = TemplateFieldReplacer.ReplaceField(temp_loop, "%_summary%", "..." + HttpUtility.HtmlEncode(match.Groups["summary"].Value) + "...<br />");
+							item = TemplateFieldReplacer.ReplaceField(item, "%_date%", comm.Posted.ToString("yyyy年MM月dd日 HH時mm分ss秒"));
 							if (comm.Trip == null)
-								temptemp = TemplateFieldReplacer.ReplaceField(temptemp, "%_title%", comm.Name);
+								item = TemplateFieldReplacer.ReplaceField(item, "%_title%", comm.Name);
 							else
-								temptemp = TemplateFieldReplacer.ReplaceField(temptemp, "%_title%", comm.Name + "◆" + TextUtility.XmlToTrip(Encoding.ASCII.GetString(comm.Trip)));
-							temptemp = TemplateFieldReplacer.ReplaceField(temptemp, "%_url%", local + info.GUID.ToString() + blogAndComms.Date.ToString(@"\/yyyy\/MM\/dd\/") + blogAndComms.TitleHash + "#comments");
-							_temp.Append(temptemp);
+								item = TemplateFieldReplacer.ReplaceField(item, "%_title%", comm.Name + "◆" + TextUtility.XmlToTrip(Encoding.ASCII.GetString(comm.Trip)));
+							item = TemplateFieldReplacer.ReplaceField(item, "%_url%", local + info.GUID.ToString() + blogAndComms.Date.ToString(@"\/yyyy\/MM\/dd\/") + blogAndComms.TitleHash + "#comments");
+							_temp.Append(item);
 						}
 					}
 
@@ -2689,11 +2689,11 @@ namespace RinGOch.HtmlGenerators
 						if (!entryMatch.Success)
 						{
 							// 必ず表示されるように
-							string temptemp = TemplateFieldReplacer.ReplaceField(temp_loop, "%_summary%", "");
-							temptemp = TemplateFieldReplacer.ReplaceField(temptemp, "%_date%", blogAndComms.Posted.ToString("yyyy年MM月dd日 HH時mm分ss秒"));
-							temptemp = TemplateFieldReplacer.ReplaceField(temptemp, "%_title%", info.Title + " 「" + blogAndComms.Title + "」");
-							temptemp = TemplateFieldReplacer.ReplaceField(temptemp, "%_url%", local + info.GUID.ToString() + blogAndComms.Date.ToString(@"\/yyyy\/MM\/dd\/") + blogAndComms.TitleHash);
-							temp.Append(temptemp);
+							string item = TemplateFieldReplacer.ReplaceField(temp_loop, "%_summary%", "");
+							item = TemplateFieldReplacer.ReplaceField(item, "%_date%", blogAndComms.Posted.ToString("yyyy年MM月dd日 HH時mm分ss秒"));
+							item = TemplateFieldReplacer.ReplaceField(item, "%_title%", info.Title + " 「" + blogAndComms.Title + "」");
+							item = TemplateFieldReplacer.ReplaceField(item, "%_url%", local + info.GUID.ToString() + blogAndComms.Date.ToString(@"\/yyyy\/MM\/dd\/") + blogAndComms.TitleHash);
+							temp.Append(item);
 							if (!hit)
 							{
 								hit = true;
