@@ -1677,7 +1677,7 @@ namespace RinGOch.HtmlGenerators
 					}
 					else 
 					{
-						string attr = IsHoliday(c);
+						string attr = GetHolidayOrSubstituteName(c);
 						BlogData[] data = ExtractBlog(c);
 						if (data != null && data.Length > 0)
 						{
@@ -1737,7 +1737,7 @@ namespace RinGOch.HtmlGenerators
 
 
 	   
-		private static string IsHoliday(DateTime date)
+		private static string GetHolidayOrSubstituteName(DateTime date)
 		{
 			string name = GetHolidayName(date);
 			if (name == "")
