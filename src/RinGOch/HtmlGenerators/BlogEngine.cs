@@ -1053,19 +1053,19 @@ namespace RinGOch.HtmlGenerators
 			// コンテンツ
 			_page.Append(_navi);
 
-			int x = 0;
+			int shownDays = 0;
 			for (int i = DateTime.DaysInMonth(date.Year, date.Month); i > 0; i--)
 			{
 				try
 				{
 					_page.Append(GenerateDailyBlog(new DateTime(date.Year, date.Month, i)));
-					x++;
+					shownDays++;
 				}
 				catch
 				{
 				}
 			}
-			if (x == 0) _page.Append("<p>この月に記事はありません</p>");
+			if (shownDays == 0) _page.Append("<p>この月に記事はありません</p>");
 
 			return _main.Replace("&contents;", _page.ToString()).ToString();
 		}
