@@ -1415,9 +1415,9 @@ namespace RinGOch.HtmlGenerators
 			BlogCommentData[] comm = ExtractComments(date, title);
 			StringBuilder sb = new StringBuilder(_temp_comm_head);
 
-			foreach (BlogCommentData _c in comm)
+			foreach (BlogCommentData comment in comm)
 			{
-				sb.Append(GenerateComment(_c));
+				sb.Append(GenerateComment(comment));
 			}
 
 			return sb.ToString();
@@ -1442,9 +1442,9 @@ namespace RinGOch.HtmlGenerators
 			BlogTrackbackData[] backs = ExtractTrackbacks(date, title);
 			StringBuilder sb = new StringBuilder(_temp_trackback_head.Replace("&trackback_url;", "&local;" + _header.GUID.ToString() + date.ToString(@"\/yyyy\/MM\/dd\/") + BlogData.GetTitleHash(title)));
 
-			foreach (BlogTrackbackData _t in backs)
+			foreach (BlogTrackbackData trackback in backs)
 			{
-				sb.Append(GenerateTrackback(_t));
+				sb.Append(GenerateTrackback(trackback));
 			}
 
 			return HttpHtmlGenerator.ReplaceLocalAddress(sb.ToString());
@@ -1699,9 +1699,9 @@ namespace RinGOch.HtmlGenerators
 							}
 							sw.Write("&#13;&#10;");
 
-							foreach (BlogData _d in data)
+							foreach (BlogData entry in data)
 							{
-								string _str = HttpUtility.HtmlEncode(_d.Title + " [comments:" + ExtractComments(_d.Date, _d.Title).Length.ToString() + " trackbacks:" + ExtractTrackbacks(_d.Date, _d.Title).Length.ToString() + "]") + "&#13;&#10;";
+								string _str = HttpUtility.HtmlEncode(entry.Title + " [comments:" + ExtractComments(entry.Date, entry.Title).Length.ToString() + " trackbacks:" + ExtractTrackbacks(entry.Date, entry.Title).Length.ToString() + "]") + "&#13;&#10;";
 								_str = _str.Replace("\"", "'");
 								sw.Write(_str);
 								quote_temp.Append(TextUtility.ToQuotationText(_str, "&#9;"));
@@ -1926,9 +1926,9 @@ namespace RinGOch.HtmlGenerators
 
 		private static bool Exists(DateTime date, BlogData[] data)
 		{
-			foreach (BlogData _d in data)
+			foreach (BlogData entry in data)
 			{
-				if (date.Date == _d.Date.Date) return true;	
+				if (date.Date == entry.Date.Date) return true;	
 			}
 			return false;
 		}
@@ -1936,11 +1936,11 @@ namespace RinGOch.HtmlGenerators
 		private static string SearchManageKey(WebHeaderInfo info, string userpass, BlogKeyData[] keys)
 		{
 			string publicKey = TextUtility.GetMiddleRangeString(Encoding.ASCII.GetString(info.Trip), "<Modulus>", "</Modulus>");
-			foreach (BlogKeyData _k in keys)
+			foreach (BlogKeyData key in keys)
 			{
 				try
 				{
-					string ret = Encoding.ASCII.GetString(_k.Decode(userpass));
+					string ret = Encoding.ASCII.GetString(key.Decode(userpass));
 					string retModulus = TextUtility.GetMiddleRangeString(ret, "<Modulus>", "</Modulus>");
 					if (retModulus == publicKey) return ret;
 				}
