@@ -1872,15 +1872,15 @@ namespace RinGOch.HtmlGenerators
 				}
 				else if (date.Year <= 1979)
 				{
-					return (date.Day == (int)((double)20.8357 + 0.242194 * (date.Year - 1980) - (date.Year - 1983) / 4));
+					return (date.Day == (int)(20.8357 + 0.242194 * (date.Year - 1980) - (date.Year - 1983) / 4));
 				}
 				else if (date.Year <= 2099)
 				{
-					return (date.Day == (int)((double)20.8431 + 0.242194 * (date.Year - 1980) - (date.Year - 1980) / 4));
+					return (date.Day == (int)(20.8431 + 0.242194 * (date.Year - 1980) - (date.Year - 1980) / 4));
 				}
 				else if (date.Year <= 2150)
 				{
-					return (date.Day == (int)((double)21.851 + 0.242194 * (date.Year - 1980) - (date.Year - 1980) / 4));
+					return (date.Day == (int)(21.851 + 0.242194 * (date.Year - 1980) - (date.Year - 1980) / 4));
 				}
 				else
 				{
@@ -1903,15 +1903,15 @@ namespace RinGOch.HtmlGenerators
 				}
 				else if (date.Year <= 1979)
 				{
-					return (date.Day == (int)((double)23.2588 + 0.242194 * (date.Year - 1980) - (date.Year - 1983) / 4));
+					return (date.Day == (int)(23.2588 + 0.242194 * (date.Year - 1980) - (date.Year - 1983) / 4));
 				}
 				else if (date.Year <= 2099)
 				{
-					return (date.Day == (int)((double)23.2488 + 0.242194 * (date.Year - 1980) - (date.Year - 1980) / 4));
+					return (date.Day == (int)(23.2488 + 0.242194 * (date.Year - 1980) - (date.Year - 1980) / 4));
 				}
 				else if (date.Year <= 2150)
 				{
-					return (date.Day == (int)((double)24.2488 + 0.242194 * (date.Year - 1980) - (date.Year - 1980) / 4));
+					return (date.Day == (int)(24.2488 + 0.242194 * (date.Year - 1980) - (date.Year - 1980) / 4));
 				}
 				else
 				{
