@@ -1264,7 +1264,7 @@ namespace RinGOch.HtmlGenerators
 			{
 				//1行ごとに <> 区切りで 0-Title 1-GUID をかえす
 				mime="text/plain; charset=utf-8";
-				return GetThreadInfo2(param);
+				return GetThreadInfoList(param);
 			}
 			if(param.ContainsKey("guid"))
 			{
@@ -1339,7 +1339,7 @@ namespace RinGOch.HtmlGenerators
 		}
 
 		//情報を取得して通知
-		private static string GetThreadInfo2(StringDictionary param)
+		private static string GetThreadInfoList(StringDictionary param)
 		{
 			bool isFull=(param["type"].ToLower().Equals("all"));
 			var resData=new StringBuilder();
