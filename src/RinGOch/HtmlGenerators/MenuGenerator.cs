@@ -308,10 +308,9 @@ namespace RinGOch.HtmlGenerators
 			}
 			
 			//バージョン
-			Version ver=Assembly.GetExecutingAssembly().GetName().Version;
-			temp=temp.Replace("%_ringoch_ver%","2.05.03");
-			temp=temp.Replace("%_blog_ver%","1.01");
-			temp=temp.Replace("%_wiki_ver%","1.05");
+			temp=temp.Replace("%_ringoch_ver%",EngineVersion.RinGOchVersion);
+			temp=temp.Replace("%_blog_ver%",EngineVersion.BlogEngineVersion);
+			temp=temp.Replace("%_wiki_ver%",EngineVersion.WikiEngineVersion);
 
 			p.Dispose();
 			return temp;
