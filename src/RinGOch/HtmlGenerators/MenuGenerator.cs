@@ -854,10 +854,10 @@ namespace RinGOch.HtmlGenerators
 					{
 						//通常
 						//ポストがヒットした場合返答
-						Guid postNumber=new Guid(param["post"]);
+						Guid postGuid=new Guid(param["post"]);
 						foreach(WebPostInfo info in posts)
 						{
-							if (info.GUID.Equals(postNumber))
+							if (info.GUID.Equals(postGuid))
 							{
 								//見つかった
 								return HttpServerSetting.HtmlEncoding.GetBytes(info.Body);
