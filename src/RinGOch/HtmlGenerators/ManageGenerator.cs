@@ -192,9 +192,9 @@ namespace RinGOch.HtmlGenerators
             StringBuilder ret = new StringBuilder();
             string html = HttpHtmlGenerator.ReadTemplateFile(@"template\manage\wiki_list.html");
             string loop = TextUtility.GetMiddleRangeString(html, "<!--BEGIN PAGE LOOP-->", "<!--END PAGE LOOP-->");
-            string options = html.Substring(0, html.IndexOf("<!--BEGIN PAGE LOOP-->"));
-            options = TemplateFieldReplacer.ReplaceCommonHeaderFields(options, info).Replace("%_category_selected_list%", TemplateFieldReplacer.GenerateCategoryList(info.Category));
-            ret.Append(options);
+            string header = html.Substring(0, html.IndexOf("<!--BEGIN PAGE LOOP-->"));
+            header = TemplateFieldReplacer.ReplaceCommonHeaderFields(header, info).Replace("%_category_selected_list%", TemplateFieldReplacer.GenerateCategoryList(info.Category));
+            ret.Append(header);
 
             // GUIDに属する全キャッシュを読み出し、WIKIページ名で重複を除いた一覧を生成する。
             WebPostInfo[] infos = WebCacheReader.ReadAllPost(info.GUID);
