@@ -209,19 +209,19 @@ namespace RinGOch.HtmlGenerators
 
             foreach (string wikiName in pageNames)
             {
-                string _loop = TextUtility.GetMiddleRangeString(loop, "<!--BEGIN LOOP-->", "<!--END LOOP-->");
-                StringBuilder _ret = new StringBuilder();
-                _ret.Append(loop.Substring(0, loop.IndexOf("<!--BEGIN LOOP-->")));
+                string postLoop = TextUtility.GetMiddleRangeString(loop, "<!--BEGIN LOOP-->", "<!--END LOOP-->");
+                StringBuilder pageHtml = new StringBuilder();
+                pageHtml.Append(loop.Substring(0, loop.IndexOf("<!--BEGIN LOOP-->")));
                 foreach (WebPostInfo postInfo in infos)
                 {
                     if (wikiName.Equals(postInfo.FileName))
                     {
-                        _ret.Append(TemplateFieldReplacer.ReplaceCommonPostFields(TemplateFieldReplacer.ReplaceCommonHeaderFields(_loop, info), postInfo));
+                        pageHtml.Append(TemplateFieldReplacer.ReplaceCommonPostFields(TemplateFieldReplacer.ReplaceCommonHeaderFields(postLoop, info), postInfo));
                     }
                 }
-                _ret = _ret.Replace("%WIKINAME%", HttpUtility.HtmlEncode(wikiName == "" ? "FrontPage" : wikiName)).Replace("%ENC_WIKINAME%", HttpUtility.UrlEncode(wikiName));
-                _ret.Append(loop.Substring(loop.IndexOf("<!--END LOOP-->") + "<!--END LOOP-->".Length));
-                ret.Append(_ret.ToString());
+                pageHtml = pageHtml.Replace("%WIKINAME%", HttpUtility.HtmlEncode(wikiName == "" ? "FrontPage" : wikiName)).Replace("%ENC_WIKINAME%", HttpUtility.UrlEncode(wikiName));
+                pageHtml.Append(loop.Substring(loop.IndexOf("<!--END LOOP-->") + "<!--END LOOP-->".Length));
+                ret.Append(pageHtml.ToString());
             }
 
             ret.Append(html.Substring(html.IndexOf("<!--END PAGE LOOP-->") + "<!--END PAGE LOOP-->".Length));
