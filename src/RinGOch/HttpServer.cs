@@ -66,21 +66,21 @@ namespace RinGOch {
 		/// 接続を受け付けて処理します
 		/// </summary>
 		private static void AcceptCallback( IAsyncResult ar ) {
-			Socket listener = null;
+			Socket client = null;
 			if ( _listener == null ) return;
 			try {
-				listener = _listener.EndAccept( ar );
+				client = _listener.EndAccept( ar );
 			} catch { }
 			try {
 				_listener.BeginAccept( new AsyncCallback( AcceptCallback ), null );
 			} catch { }
-			if ( listener == null ) return;
+			if ( client == null ) return;
 			try {
 				Interlocked.Increment( ref _working );
-				if ( listener != null && listener.Connected ) {
-					HttpServer_Process( listener );
+				if ( client != null && client.Connected ) {
+					HttpServer_Process( client );
 				} else {
-					listener.Close();
+					client.Close();
 				}
 			} catch {
 			} finally {
