@@ -92,7 +92,7 @@ namespace RinGOch {
 		/// 1リクエストを処理するメソッドです
 		/// </summary>
 		private static void HttpServer_Process( object osock ) {
-			string remote_endpoint = System.Guid.NewGuid().ToString().Substring(0,6);
+			string trace_id = System.Guid.NewGuid().ToString().Substring(0,6);
 			StringDictionary parameters = null;
 
 			Socket mySocket = osock as Socket;
@@ -100,9 +100,9 @@ namespace RinGOch {
 				StringDictionary sresponse = new StringDictionary();
 
 				//リクエストを解析
-				byte[] bresponse = new byte[3 * 1024 * 1024];
-				int re_len = ReceiveHttpHeaders(mySocket, bresponse);
-				string input = Encoding.ASCII.GetString(bresponse, 0, re_len);
+				byte[] brequest = new byte[3 * 1024 * 1024];
+				int re_len = ReceiveHttpHeaders(mySocket, brequest);
+				string input = Encoding.ASCII.GetString(brequest, 0, re_len);
 				AnalyzeHttpHeader(input, out parameters);
 				parameters.Add("_ip", ((IPEndPoint)mySocket.RemoteEndPoint).Address.ToString());
 				if (HttpServerSetting.AlwaysAuthorize == true && HasAuthority(parameters) == false) {
@@ -112,11 +112,11 @@ namespace RinGOch {
 				string mime = "";
 				byte[] outData;
 				if (parameters["_method"] == "GET") {
-					outData = ProcessGetMethod(mySocket, parameters, out msg, out mime, remote_endpoint, sresponse);
+					outData = ProcessGetMethod(mySocket, parameters, out msg, out mime, trace_id, sresponse);
 				} else if (parameters["_method"] == "POST") {
 					outData = ProcessPostMethod(mySocket, parameters, out msg, out mime);
 				} else if (parameters["_method"] == "HEAD"){
-					outData = ProcessGetMethod(mySocket, parameters, out msg, out mime, remote_endpoint, sresponse);
+					outData = ProcessGetMethod(mySocket, parameters, out msg, out mime, trace_id, sresponse);
 				} else {
 					mime = "*/*";
 					msg = "405 Method not allowed";
