@@ -206,13 +206,13 @@ namespace RinGOch {
 		/// </summary>
 		private static int ReceiveHttpHeaders( Socket sock, byte[] buffer ) {
 			int position = 0;
-			int recieved = 0;
+			int received = 0;
 			do {
-				recieved = sock.Receive( buffer, position, 1, SocketFlags.None );
-				if ( recieved == 0 ) {
+				received = sock.Receive( buffer, position, 1, SocketFlags.None );
+				if ( received == 0 ) {
 					break;
 				} else {
-					position += recieved;
+					position += received;
 				}
 			} while ( position <= 4 || //最短で4バイト受け取ります。
 				buffer[position - 1] != '\n' || 
@@ -457,13 +457,13 @@ namespace RinGOch {
 				tot_size = parameter["_content-length"] == null ? 0 : Int32.Parse( parameter["_content-length"].Trim() );
 			} catch {}
 			
-			int recieved = 0;
+			int received = 0;
 			while ( pos < tot_size ) {
-				recieved = sock.Receive( buffer, pos, buffer.Length - pos, SocketFlags.None );
-				if ( recieved == 0 ) {
+				received = sock.Receive( buffer, pos, buffer.Length - pos, SocketFlags.None );
+				if ( received == 0 ) {
 					break;
 				} else {
-					pos += recieved;
+					pos += received;
 				}
 			}
 			if ( parameter["_content-type"] != null && parameter["_content-type"].StartsWith( "multipart/form-data" ) == true ) {
@@ -493,8 +493,8 @@ namespace RinGOch {
 		private static void LoadProc( byte[] data, StringDictionary parameter ) {
 			byte[] target_header = Encoding.ASCII.GetBytes( "Content-Disposition" );
 			int pos = Array.IndexOf( data, (byte) '\r' );
-			byte[] seperator = new byte[pos];
-			Array.Copy( data, 0, seperator, 0, seperator.Length );
+			byte[] separator = new byte[pos];
+			Array.Copy( data, 0, separator, 0, separator.Length );
 			//区切り文字 + 改行 までを区切りとします
 			int current = pos + 2;
 			for ( int i = current ; i < data.Length ; i++ ) {
@@ -515,7 +515,7 @@ namespace RinGOch {
 					}
 
 					while ( i < data.Length ) {
-						if ( ArrayEqual( data, i, seperator, 0, seperator.Length ) == true ) {
+						if ( ArrayEqual( data, i, separator, 0, separator.Length ) == true ) {
 							item_end = i - 2;
 							break;
 						}
