@@ -240,9 +240,9 @@ namespace RinGOch {
 			parameter.Add( "_version", version );
 
 			for ( int offset = 1 ; offset < lines.Length ; offset++ ) {
-				string[] dv = lines[offset].Trim().Split( new char[] { ':' }, 2 );
-				if ( dv.Length == 2 ) {
-					parameter.Add( "_" + dv[0].Trim(), dv[1].Trim() );
+				string[] field = lines[offset].Trim().Split( new char[] { ':' }, 2 );
+				if ( field.Length == 2 ) {
+					parameter.Add( "_" + field[0].Trim(), field[1].Trim() );
 				}
 			}
 
@@ -296,8 +296,8 @@ namespace RinGOch {
 				sBuffer += "Connection: close\r\n";
 			}
 			if ( otherParam != null ) {
-				foreach ( DictionaryEntry dln in otherParam ) {
-					sBuffer += dln.Key + ": " + dln.Value + "\r\n";
+				foreach ( DictionaryEntry field in otherParam ) {
+					sBuffer += field.Key + ": " + field.Value + "\r\n";
 				}
 			}
 			sBuffer = sBuffer.TrimEnd( '\r', '\n' );
@@ -473,11 +473,11 @@ namespace RinGOch {
 				TxtEnc enc = new TxtEnc();
 				enc.MaxRead = 0;
 				enc.CodeBreak = false;
-				byte[] sp = HttpUtility.UrlDecodeToBytes( buffer, 0, tot_size );
-				enc.SetByteArray( ref sp );
+				byte[] byteArray = HttpUtility.UrlDecodeToBytes( buffer, 0, tot_size );
+				enc.SetByteArray( ref byteArray );
 				Encoding codec = Encoding.GetEncoding( enc.Codec );
-				string disaster = Encoding.ASCII.GetString( buffer, 0, tot_size );
-				string[] parts = disaster.Split( new char[] { '&' } );
+				string body = Encoding.ASCII.GetString( buffer, 0, tot_size );
+				string[] parts = body.Split( new char[] { '&' } );
 				foreach ( string param in parts ) {
 					string[] kv = param.Split( new char[] { '=' }, 2 );
 					if ( kv.Length == 2 && parameter.ContainsKey( HttpUtility.UrlDecode( kv[0], codec ) ) == false ) {
