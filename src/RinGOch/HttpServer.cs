@@ -636,17 +636,17 @@ namespace RinGOch {
 	/// HTTPサーバのアクセスログは出力するのに使います
 	/// </summary>
 	public class HttpServerLogger {
-		public static void AppendLog( Socket sock, StringDictionary param, string msg2, int dataSize ) {
+		public static void AppendLog( Socket sock, StringDictionary param, string msg, int dataSize ) {
 			int ret = 500;
-			string aaa = msg2.Trim();
-			if ( aaa == "" ) {
+			string status = msg.Trim();
+			if ( status == "" ) {
 				ret = 500;
 			}
 			if ( 
-				aaa.Length > 3 &&
-				TextUtility.IsNumeric( aaa.Substring( 0, 3 ) ) == true 
+				status.Length > 3 &&
+				TextUtility.IsNumeric( status.Substring( 0, 3 ) ) == true 
 			) {
-				ret = Int32.Parse( aaa.Substring( 0, 3 ) );
+				ret = Int32.Parse( status.Substring( 0, 3 ) );
 			}
 			AppendLog( sock, param, ret, dataSize );
 		}
