@@ -63,9 +63,7 @@ namespace RinGOch
 			}else{
 				Interface.CheckUpdatePage.Invoke(id);
 				mime = "text/html";
-				string readAll 
-					= ReadTemplateFile(@"template\gateway\nocache.html");
-				return HttpServerSetting.HtmlEncoding.GetBytes(readAll);
+				return HttpServerSetting.HtmlEncoding.GetBytes(ReadTemplateFile(@"template\gateway\nocache.html"));
 			}
 		}
 

@@ -393,8 +393,7 @@ namespace RinGOch {
 				parameters.Add( "", path );
 				msg = "200 OK";
 				try {
-					byte[] page_data = HttpHtmlGenerator.GeneratePage( id, parameters, out mime, trace_id, response );
-					return page_data;
+					return HttpHtmlGenerator.GeneratePage( id, parameters, out mime, trace_id, response );
 				} catch ( HttpException ) {
 					throw;
 				} catch ( Exception ex ) {
