@@ -21,8 +21,8 @@ namespace RinGOch
 			try
 			{
 				publicKey = TextUtility.GetMiddleRangeString(publicKey, "<Modulus>", "</Modulus>");
-				string[] f = System.IO.Directory.GetFiles(System.IO.Path.Combine(System.Environment.CurrentDirectory, @"Settings\ManagedThreads\"), "*.dat");
-				foreach (string file in f)
+				string[] files = System.IO.Directory.GetFiles(System.IO.Path.Combine(System.Environment.CurrentDirectory, @"Settings\ManagedThreads\"), "*.dat");
+				foreach (string file in files)
 				{
 					try
 					{
@@ -51,13 +51,13 @@ namespace RinGOch
 		public static string CopyTempTrip(string publicKey, WebHeaderInfo info)
 		{
 			publicKey = TextUtility.GetMiddleRangeString(publicKey, "<Modulus>", "</Modulus>");
-			string[] f = new string[0];
+			string[] files = new string[0];
 			if (System.IO.Directory.Exists(System.IO.Path.Combine(System.Environment.CurrentDirectory, @"Settings\ManagedThreads\")))
 			{
-				f = System.IO.Directory.GetFiles(System.IO.Path.Combine(System.Environment.CurrentDirectory, @"Settings\ManagedThreads\"), "*.dat");
+				files = System.IO.Directory.GetFiles(System.IO.Path.Combine(System.Environment.CurrentDirectory, @"Settings\ManagedThreads\"), "*.dat");
 			}	
 			string dest = System.IO.Path.Combine(System.Environment.CurrentDirectory, "trip\\blogtemp_" + info.GUID.ToString() + ".xml");
-			foreach (string file in f)
+			foreach (string file in files)
 			{
 				try
 				{
