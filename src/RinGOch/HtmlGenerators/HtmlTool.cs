@@ -15,89 +15,89 @@ namespace RinGOch.HtmlGenerators
             }
             _InvalidPathPattern = "(" + Regex.Escape("../")
                  + "|" + _InvalidPathPattern.TrimEnd(new char[] { '|' }) + ")";
-            VaildUriScheme = new Hashtable();
-            VaildUriScheme.Add("src", null);
-            VaildUriScheme.Add("href", null);
-            VaildUriScheme.Add("cite", null);
-            VaildUriScheme.Add("action", null);
-            VaildUriScheme.Add("background", null);
-            VaildElements = new Hashtable();
-            VaildElements.Add("a", new ValidElementDadta("a", "href", "name", "target"));
-            VaildElements.Add("abbr", new ValidElementDadta("abbr"));
-            VaildElements.Add("acronym", new ValidElementDadta("acronym"));
-            VaildElements.Add("address", new ValidElementDadta("address"));
-            VaildElements.Add("b", new ValidElementDadta("b"));
-            VaildElements.Add("basefont", new ValidElementDadta("basefont", "face"));
-            VaildElements.Add("big", new ValidElementDadta("big"));
-            VaildElements.Add("blockquote", new ValidElementDadta("blockquote", "cite"));
-            VaildElements.Add("body", new ValidElementDadta("body"));
-            VaildElements.Add("br", new ValidElementDadta("br", "clear"));
-            VaildElements.Add("col", new ValidElementDadta("col", "span"));
-            VaildElements.Add("dfn", new ValidElementDadta("dfn"));
-            VaildElements.Add("em", new ValidElementDadta("em"));
-            VaildElements.Add("fieldset", new ValidElementDadta("fieldset"));
-            VaildElements.Add("caption", new ValidElementDadta("caption"));
-            VaildElements.Add("center", new ValidElementDadta("center"));
-            VaildElements.Add("cite", new ValidElementDadta("cite"));
-            VaildElements.Add("code", new ValidElementDadta("code"));
-            VaildElements.Add("div", new ValidElementDadta("div"));
-            VaildElements.Add("del", new ValidElementDadta("del"));
-            VaildElements.Add("dl", new ValidElementDadta("dl"));
-            VaildElements.Add("dd", new ValidElementDadta("dd"));
-            VaildElements.Add("dt", new ValidElementDadta("dt"));
-            VaildElements.Add("html", new ValidElementDadta("html", "xmlns", "lang"));
-            VaildElements.Add("head", new ValidElementDadta("head"));
-            VaildElements.Add("font", new ValidElementDadta("font", "face"));
-            VaildElements.Add("form", new ValidElementDadta("form", "action", "method", "target", "enctype"));
-            VaildElements.Add("h1", new ValidElementDadta("h1"));
-            VaildElements.Add("h2", new ValidElementDadta("h2"));
-            VaildElements.Add("h3", new ValidElementDadta("h3"));
-            VaildElements.Add("h4", new ValidElementDadta("h4"));
-            VaildElements.Add("h5", new ValidElementDadta("h5"));
-            VaildElements.Add("h6", new ValidElementDadta("h6"));
-            VaildElements.Add("hr", new ValidElementDadta("hr"));
-            VaildElements.Add("i", new ValidElementDadta("i"));
-            VaildElements.Add("img", new ValidElementDadta("img", "src"));
-            VaildElements.Add("input", new ValidElementDadta("input", "type", "name", "value", "tabindex", "checked"));
-            VaildElements.Add("ins", new ValidElementDadta("ins"));
-            VaildElements.Add("kbd", new ValidElementDadta("kbd"));
-            VaildElements.Add("label", new ValidElementDadta("label", "for"));
-            VaildElements.Add("legend", new ValidElementDadta("legend"));
-            VaildElements.Add("li", new ValidElementDadta("li"));
-            VaildElements.Add("link", new ValidElementDadta("link", "type", "rel", "href"));
-            VaildElements.Add("meta", new ValidElementDadta("meta", "name", "content", "http-equiv"));
-            VaildElements.Add("ol", new ValidElementDadta("ol"));
-            VaildElements.Add("optgroup", new ValidElementDadta("optgroup", "label"));
-            VaildElements.Add("option", new ValidElementDadta("option", "value"));
-            VaildElements.Add("p", new ValidElementDadta("p"));
-            VaildElements.Add("pre", new ValidElementDadta("pre"));
-            VaildElements.Add("q", new ValidElementDadta("q"));
-            VaildElements.Add("s", new ValidElementDadta("s"));
-            VaildElements.Add("samp", new ValidElementDadta("samp"));
-            VaildElements.Add("select", new ValidElementDadta("select", "name", "accesskey", "tabindex"));
-            VaildElements.Add("small", new ValidElementDadta("small"));
-            VaildElements.Add("span", new ValidElementDadta("span"));
-            VaildElements.Add("strike", new ValidElementDadta("strike"));
-            VaildElements.Add("strong", new ValidElementDadta("strong"));
-            VaildElements.Add("sub", new ValidElementDadta("sub"));
-            VaildElements.Add("sup", new ValidElementDadta("sup"));
-            VaildElements.Add("table", new ValidElementDadta("table", "cellpadding", "cellspacing"));
-            VaildElements.Add("tbody", new ValidElementDadta("tbody"));
-            VaildElements.Add("td", new ValidElementDadta("td", "rowspan", "colspan"));
-            VaildElements.Add("textarea", new ValidElementDadta("textarea", "name", "cols", "rows"));
-            VaildElements.Add("tfoot", new ValidElementDadta("tfoot"));
-            VaildElements.Add("th", new ValidElementDadta("th", "rowspan", "colspan"));
-            VaildElements.Add("thead", new ValidElementDadta("thead"));
-            VaildElements.Add("title", new ValidElementDadta("title"));
-            VaildElements.Add("tr", new ValidElementDadta("tr"));
-            VaildElements.Add("tt", new ValidElementDadta("tt"));
-            VaildElements.Add("u", new ValidElementDadta("u"));
-            VaildElements.Add("ul", new ValidElementDadta("ul"));
-            VaildElements.Add("var", new ValidElementDadta("var"));
+            UriAttributes = new Hashtable();
+            UriAttributes.Add("src", null);
+            UriAttributes.Add("href", null);
+            UriAttributes.Add("cite", null);
+            UriAttributes.Add("action", null);
+            UriAttributes.Add("background", null);
+            ValidElements = new Hashtable();
+            ValidElements.Add("a", new ValidElementData("a", "href", "name", "target"));
+            ValidElements.Add("abbr", new ValidElementData("abbr"));
+            ValidElements.Add("acronym", new ValidElementData("acronym"));
+            ValidElements.Add("address", new ValidElementData("address"));
+            ValidElements.Add("b", new ValidElementData("b"));
+            ValidElements.Add("basefont", new ValidElementData("basefont", "face"));
+            ValidElements.Add("big", new ValidElementData("big"));
+            ValidElements.Add("blockquote", new ValidElementData("blockquote", "cite"));
+            ValidElements.Add("body", new ValidElementData("body"));
+            ValidElements.Add("br", new ValidElementData("br", "clear"));
+            ValidElements.Add("col", new ValidElementData("col", "span"));
+            ValidElements.Add("dfn", new ValidElementData("dfn"));
+            ValidElements.Add("em", new ValidElementData("em"));
+            ValidElements.Add("fieldset", new ValidElementData("fieldset"));
+            ValidElements.Add("caption", new ValidElementData("caption"));
+            ValidElements.Add("center", new ValidElementData("center"));
+            ValidElements.Add("cite", new ValidElementData("cite"));
+            ValidElements.Add("code", new ValidElementData("code"));
+            ValidElements.Add("div", new ValidElementData("div"));
+            ValidElements.Add("del", new ValidElementData("del"));
+            ValidElements.Add("dl", new ValidElementData("dl"));
+            ValidElements.Add("dd", new ValidElementData("dd"));
+            ValidElements.Add("dt", new ValidElementData("dt"));
+            ValidElements.Add("html", new ValidElementData("html", "xmlns", "lang"));
+            ValidElements.Add("head", new ValidElementData("head"));
+            ValidElements.Add("font", new ValidElementData("font", "face"));
+            ValidElements.Add("form", new ValidElementData("form", "action", "method", "target", "enctype"));
+            ValidElements.Add("h1", new ValidElementData("h1"));
+            ValidElements.Add("h2", new ValidElementData("h2"));
+            ValidElements.Add("h3", new ValidElementData("h3"));
+            ValidElements.Add("h4", new ValidElementData("h4"));
+            ValidElements.Add("h5", new ValidElementData("h5"));
+            ValidElements.Add("h6", new ValidElementData("h6"));
+            ValidElements.Add("hr", new ValidElementData("hr"));
+            ValidElements.Add("i", new ValidElementData("i"));
+            ValidElements.Add("img", new ValidElementData("img", "src"));
+            ValidElements.Add("input", new ValidElementData("input", "type", "name", "value", "tabindex", "checked"));
+            ValidElements.Add("ins", new ValidElementData("ins"));
+            ValidElements.Add("kbd", new ValidElementData("kbd"));
+            ValidElements.Add("label", new ValidElementData("label", "for"));
+            ValidElements.Add("legend", new ValidElementData("legend"));
+            ValidElements.Add("li", new ValidElementData("li"));
+            ValidElements.Add("link", new ValidElementData("link", "type", "rel", "href"));
+            ValidElements.Add("meta", new ValidElementData("meta", "name", "content", "http-equiv"));
+            ValidElements.Add("ol", new ValidElementData("ol"));
+            ValidElements.Add("optgroup", new ValidElementData("optgroup", "label"));
+            ValidElements.Add("option", new ValidElementData("option", "value"));
+            ValidElements.Add("p", new ValidElementData("p"));
+            ValidElements.Add("pre", new ValidElementData("pre"));
+            ValidElements.Add("q", new ValidElementData("q"));
+            ValidElements.Add("s", new ValidElementData("s"));
+            ValidElements.Add("samp", new ValidElementData("samp"));
+            ValidElements.Add("select", new ValidElementData("select", "name", "accesskey", "tabindex"));
+            ValidElements.Add("small", new ValidElementData("small"));
+            ValidElements.Add("span", new ValidElementData("span"));
+            ValidElements.Add("strike", new ValidElementData("strike"));
+            ValidElements.Add("strong", new ValidElementData("strong"));
+            ValidElements.Add("sub", new ValidElementData("sub"));
+            ValidElements.Add("sup", new ValidElementData("sup"));
+            ValidElements.Add("table", new ValidElementData("table", "cellpadding", "cellspacing"));
+            ValidElements.Add("tbody", new ValidElementData("tbody"));
+            ValidElements.Add("td", new ValidElementData("td", "rowspan", "colspan"));
+            ValidElements.Add("textarea", new ValidElementData("textarea", "name", "cols", "rows"));
+            ValidElements.Add("tfoot", new ValidElementData("tfoot"));
+            ValidElements.Add("th", new ValidElementData("th", "rowspan", "colspan"));
+            ValidElements.Add("thead", new ValidElementData("thead"));
+            ValidElements.Add("title", new ValidElementData("title"));
+            ValidElements.Add("tr", new ValidElementData("tr"));
+            ValidElements.Add("tt", new ValidElementData("tt"));
+            ValidElements.Add("u", new ValidElementData("u"));
+            ValidElements.Add("ul", new ValidElementData("ul"));
+            ValidElements.Add("var", new ValidElementData("var"));
         }
-        private class ValidElementDadta
+        private class ValidElementData
         {
-            public static readonly string[] AlwayValidAttributes
+            public static readonly string[] AlwaysValidAttributes
                 = new string[] { 
 				"align", 
 				"alt", 
@@ -119,7 +119,7 @@ namespace RinGOch.HtmlGenerators
             public string ElementName;
             public string[] Attributes;
 
-            public ValidElementDadta(string element, params string[] attri)
+            public ValidElementData(string element, params string[] attri)
             {
                 ElementName = element;
                 Attributes = attri;
@@ -130,14 +130,14 @@ namespace RinGOch.HtmlGenerators
                 }
             }
 
-            public bool IsVaildAttribute(string att)
+            public bool IsValidAttribute(string att)
             {
                 string f = att.ToLower();
                 if (Array.IndexOf(Attributes, f) >= 0)
                 {
                     return true;
                 }
-                if (Array.IndexOf(AlwayValidAttributes, f) >= 0)
+                if (Array.IndexOf(AlwaysValidAttributes, f) >= 0)
                 {
                     return true;
                 }
@@ -145,8 +145,8 @@ namespace RinGOch.HtmlGenerators
             }
         }
 
-        private static Hashtable VaildElements;
-        private static Hashtable VaildUriScheme;
+        private static Hashtable ValidElements;
+        private static Hashtable UriAttributes;
         private static string _InvalidPathPattern;
 
         public static string CancelDangerTag(string html)
@@ -160,8 +160,8 @@ namespace RinGOch.HtmlGenerators
             string attribute = (match.Groups["att"].Success) ? match.Groups["att"].Value.Trim() : "";
             string attparams = "";
 
-            ValidElementDadta validState = VaildElements[element.ToLower()] as ValidElementDadta;
-            if (validState == null)
+            ValidElementData validElement = ValidElements[element.ToLower()] as ValidElementData;
+            if (validElement == null)
             {
                 if (element.StartsWith("!"))
                 {
@@ -185,7 +185,7 @@ namespace RinGOch.HtmlGenerators
                 string attValue = (attm.Groups["value"].Success) ? attm.Groups["value"].Value.Trim().Trim(new char[] { '"' }) : "";
 
                 // ホワイトリストに記載されている属性のみ有効にする
-                if (validState.IsVaildAttribute(attName.ToLower()) && IsValidUriScheme(attName.ToLower(), attValue.ToLower()))
+                if (validElement.IsValidAttribute(attName.ToLower()) && IsValidUriScheme(attName.ToLower(), attValue.ToLower()))
                 {
                     CheckStyle(attName, ref attValue);
                     attparams += attName.ToLower() + "=\"" + attValue.Replace("\"", "&quot;") + "\" ";
@@ -227,7 +227,7 @@ namespace RinGOch.HtmlGenerators
                 Match refresh = Regex.Match(HttpUtility.HtmlDecode(attValue), @"^\s*[\d.]+\s*[;,\s]\s*(url\s*=\s*)?[""']?(?<url>[^""']+)");
                 return !refresh.Success || IsValidUriScheme(refresh.Groups["url"].Value);
             }
-            if (!VaildUriScheme.ContainsKey(attName)) { return true; }
+            if (!UriAttributes.ContainsKey(attName)) { return true; }
             return IsValidUriScheme(attValue);
         }
 
