@@ -198,8 +198,8 @@ namespace RinGOch.HtmlGenerators {
 
 					ArrayList errorposts = new ArrayList(WebCertificationCache.GetSignErrorList(info.GUID));
 
-					int max_last_guid = int.MaxValue;
-					if (last_guid == Guid.Empty) max_last_guid = -1;
+					int last_read_index = int.MaxValue;
+					if (last_guid == Guid.Empty) last_read_index = -1;
 
 					if (Array.IndexOf(posts_range, posts_clone[0]) < 0) {
 						if (posts_range.Length > 1 ||
@@ -235,14 +235,14 @@ namespace RinGOch.HtmlGenerators {
 						}
 
 						if (res.GUID.Equals(last_guid)) {
-							max_last_guid = i;
+							last_read_index = i;
 						}
 
-						if (i == (max_last_guid + 1)) {
+						if (i == (last_read_index + 1)) {
 							tempBuilder.Append("<a id=\"_newres\"></a>\r\n");
 						}
 
-						bool is_flow_new = i > max_last_guid;
+						bool is_flow_new = i > last_read_index;
 
 						if (Array.IndexOf(abon_guids, res.GUID) < 0) {
 							tempBuilder.Append(
@@ -433,8 +433,7 @@ namespace RinGOch.HtmlGenerators {
 
 		public static WebPostInfo[] RegetPostRange(string para, WebPostInfo[] posts_clone, bool sort) {
 			if (sort) Array.Sort(posts_clone, new WebPostInfoComparer());
-			WebPostInfo[] new_posts = RegetPostRange2(para, posts_clone);
-			return new_posts;
+			return RegetPostRange2(para, posts_clone);
 		}
 
 		public static WebPostInfo[] RegetPostRange2(string para, WebPostInfo[] posts_clone) {
@@ -498,10 +497,10 @@ namespace RinGOch.HtmlGenerators {
 				}
 			} else {
 				//カンマで区切られた特定対象
-				string[] raws2 = para.Split(',');
-				if (raws2.Length > 0) {
+				string[] targets = para.Split(',');
+				if (targets.Length > 0) {
 					ArrayList list = new ArrayList();
-					foreach (string text in raws2) {
+					foreach (string text in targets) {
 						try {
 							if (TextUtility.IsNumeric(text)) {
 								list.Add(posts_clone[int.Parse(text) - 1]);
