@@ -65,10 +65,10 @@ namespace RinGOch.PostProcessors
                     }
                 }
 
-                string fire = Interface.ManagePage(pageGuid, pageTitle, pageCategory, (Guid[])deleteGuidList.ToArray(typeof(Guid)));
+                string error = Interface.ManagePage(pageGuid, pageTitle, pageCategory, (Guid[])deleteGuidList.ToArray(typeof(Guid)));
 
                 string template = HttpHtmlGenerator.ReadTemplateFile(@"template\manage\manage_result.html");
-                if (fire == "")
+                if (error == "")
                 {
                     return HttpServerSetting.HtmlEncoding.GetBytes(
                         template.Replace(TextUtility.GetMiddleRangeString(template, "<!--BEGIN FAILURE-->", "<!--END FAILURE-->"), "")
@@ -77,7 +77,7 @@ namespace RinGOch.PostProcessors
                 else
                 {
                     return HttpServerSetting.HtmlEncoding.GetBytes(
-                    template.Replace(TextUtility.GetMiddleRangeString(template, "<!--BEGIN SUCCESS-->", "<!--END SUCCESS-->"), "").Replace("%RESULT%", fire)
+                    template.Replace(TextUtility.GetMiddleRangeString(template, "<!--BEGIN SUCCESS-->", "<!--END SUCCESS-->"), "").Replace("%RESULT%", error)
                     );
                 }
             }
@@ -101,15 +101,15 @@ namespace RinGOch.PostProcessors
                     Guid guid = new Guid(param["guid"]);
 
                     Interface.IgnorePage(guid, 2);
-                    string template2 = HttpHtmlGenerator.ReadTemplateFile(@"template\gateway\basic.html");
+                    string template = HttpHtmlGenerator.ReadTemplateFile(@"template\gateway\basic.html");
 
-                    template2 = TemplateFieldReplacer.ReplaceField(template2, "%TITLE%", "管理マネージャ");
+                    template = TemplateFieldReplacer.ReplaceField(template, "%TITLE%", "管理マネージャ");
 
-                    template2 = TemplateFieldReplacer.ReplaceField(template2, "%BODY%",
+                    template = TemplateFieldReplacer.ReplaceField(template, "%BODY%",
                         "タイトル：" + HttpUtility.HtmlEncode(param["title"]) + "<br>GUID：" + guid.ToString() + "<br>のキャッシュを削除しました。"
                         );
 
-                    return HttpServerSetting.HtmlEncoding.GetBytes(template2);
+                    return HttpServerSetting.HtmlEncoding.GetBytes(template);
                 }
                 else
                 {
@@ -182,11 +182,11 @@ namespace RinGOch.PostProcessors
                         throw new Exception("対応していないパラメータです");
                     }
 
-                    string template2 = HttpHtmlGenerator.ReadTemplateFile(@"template\gateway\basic.html");
-                    template2 = TemplateFieldReplacer.ReplaceField(template2, "%TITLE%", "管理マネージャ");
-                    template2 = TemplateFieldReplacer.ReplaceField(template2, "%BODY%", result);
+                    string template = HttpHtmlGenerator.ReadTemplateFile(@"template\gateway\basic.html");
+                    template = TemplateFieldReplacer.ReplaceField(template, "%TITLE%", "管理マネージャ");
+                    template = TemplateFieldReplacer.ReplaceField(template, "%BODY%", result);
 
-                    return HttpServerSetting.HtmlEncoding.GetBytes(template2);
+                    return HttpServerSetting.HtmlEncoding.GetBytes(template);
                 }
                 else
                 {
