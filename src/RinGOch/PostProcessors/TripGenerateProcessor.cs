@@ -21,11 +21,11 @@ namespace RinGOch.PostProcessors
             {
                 try
                 {
-                    string pref = param["privateKey"];
+                    string privateKey = param["privateKey"];
 
-                    if (pref != null && pref != "")
+                    if (privateKey != null && privateKey != "")
                     {
-                        byte[] data = Encoding.ASCII.GetBytes(pref);
+                        byte[] data = Encoding.ASCII.GetBytes(privateKey);
 
                         using (FileStream stream = new FileStream(Path.Combine(Environment.CurrentDirectory, "trip\\" + Guid.NewGuid().ToString() + ".xml"), FileMode.Create))
                         {
@@ -33,7 +33,7 @@ namespace RinGOch.PostProcessors
                             stream.Close();
                         }
 
-                        return HttpServerSetting.HtmlEncoding.GetBytes(HttpHtmlGenerator.ReadTemplateFile(@"template\gateway\trip_generated.html").Replace("%_trip%", TextUtility.XmlToTrip(pref)));
+                        return HttpServerSetting.HtmlEncoding.GetBytes(HttpHtmlGenerator.ReadTemplateFile(@"template\gateway\trip_generated.html").Replace("%_trip%", TextUtility.XmlToTrip(privateKey)));
                     }
                     else
                     {

@@ -10,7 +10,7 @@ namespace RinGOch.PostProcessors
     {
         public static byte[] Process(StringDictionary param)
         {
-            Encoding E = Encoding.GetEncoding("shift-jis");
+            Encoding encoding = Encoding.GetEncoding("shift-jis");
 
             if (param["from"] == "")
             {
@@ -30,16 +30,16 @@ namespace RinGOch.PostProcessors
                     Interface.PostToBbs(info.GUID, param["from"], param["message"], "", null, "");
                     ReadCache.Clear(info.GUID);
 
-                    return E.GetBytes("投稿成功");
+                    return encoding.GetBytes("投稿成功");
                 }
                 else
                 {
-                    return E.GetBytes("連投制限中");
+                    return encoding.GetBytes("連投制限中");
                 }
             }
             catch
             {
-                return E.GetBytes("エラー");
+                return encoding.GetBytes("エラー");
             }
         }
     }
