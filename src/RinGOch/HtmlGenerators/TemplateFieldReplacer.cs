@@ -316,7 +316,7 @@ namespace RinGOch.HtmlGenerators
 			else	
 				result = ReplaceField(result, "%_bbs_dir_thumb%", BBSGenerator.ThumbnailDirectory.Replace("\\", "/"));
 
-			return result.ToString();
+			return result;
 		}
 		
 		public static string GenerateCategoryList(string selected)

@@ -147,7 +147,7 @@ namespace RinGOch.PostProcessors
             body = body.Replace("&short-id;", generatedShortID);
 
             //書き込ませる
-            System.Guid Result = Interface.PostToBbs(info.GUID, sender, body, null, null, commentId);
+            Interface.PostToBbs(info.GUID, sender, body, null, null, commentId);
 
             //キャッシュを消す
             ReadCache.Clear(info.GUID);
