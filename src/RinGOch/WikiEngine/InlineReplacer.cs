@@ -272,65 +272,65 @@ namespace RinGOch.WikiEngine
 			//keyword first.
 
 			//画像。
-			Match result = Regex.Match(temp,IMAGE,RegexOptions.IgnoreCase);
-			if (result.Success) {
-				return MakeNormalLink(result);
+			Match imageMatch = Regex.Match(temp,IMAGE,RegexOptions.IgnoreCase);
+			if (imageMatch.Success) {
+				return MakeNormalLink(imageMatch);
 			}
 			
 			//メール
-			Match result2 = Regex.Match(temp,@"^(" + MAIL_ADDRESS + @")$");
-			if (result2.Success) {
-				return MakeMailLink(result2);
+			Match mailMatch = Regex.Match(temp,@"^(" + MAIL_ADDRESS + @")$");
+			if (mailMatch.Success) {
+				return MakeMailLink(mailMatch);
 			}
 
 			//[[#include()]]
-			Match result9 = Regex.Match(temp,EMBEDDED_NAME);
-			if ( result9.Success ) {
-				return MakeEmbedded(result9);
+			Match embeddedMatch = Regex.Match(temp,EMBEDDED_NAME);
+			if ( embeddedMatch.Success ) {
+				return MakeEmbedded(embeddedMatch);
 			}
 
 			//エイリアス
-			Match result3 =
+			Match aliasMatch =
 				Regex.Match(
 					temp,
 					@"^\[\[(?<name>[^\]]+)\:(?<url>(https?|ftp|news)([^\]]+))\]\]$");
-			if (result3.Success) {
-				return MakeAliasLink(result3);
+			if (aliasMatch.Success) {
+				return MakeAliasLink(aliasMatch);
 			}
 
 			//もう一つのエイリアリス
-			Match result5 =
+			Match urlFirstAliasMatch =
 				Regex.Match(
 					temp,
 					@"^\[" + @"(?<url>(https?|ftp|news)([^\]\s]+))\s(?<name>[^\]]+)\]$");
-			if ( result5.Success ) {
-				return MakeAliasLink(result5);
+			if ( urlFirstAliasMatch.Success ) {
+				return MakeAliasLink(urlFirstAliasMatch);
 			}
 			
 			//mailリンク
-			Match result6 =
+			Match mailAliasMatch =
 				Regex.Match(
 					temp,
 					@"^(\[\[(?<name>[^\]]+)\:(?<address>" + MAIL_ADDRESS + @")\]\])$");
-			if ( result6.Success ) {
-				return MakeAliasMailLink(result6);
+			if ( mailAliasMatch.Success ) {
+				return MakeAliasMailLink(mailAliasMatch);
 			}
 			
 			//もう一つのmailリンク
-			Match result7 =
+			Match addressFirstMailAliasMatch =
 				Regex.Match(
 					temp,
 					@"^\[(?<address>" + MAIL_ADDRESS
 					+ @")\s(?<name>[^\]]+)\]$");
-			if ( result7.Success ) {
-				return MakeAliasMailLink(result7);
+			if ( addressFirstMailAliasMatch.Success ) {
+				return MakeAliasMailLink(addressFirstMailAliasMatch);
 			}
 
 			//ペ〜ジ
 			if ( enableEmbedded ) {
-				Match result4 = Regex.Match(temp,@"^(" + BRACKET_NAME + @")$");
-				if (result4.Success) {
-					return MakePageLink(result4);
+				Match pageMatch = Regex.Match(temp,@"^(" + BRACKET_NAME + @")$");
+				if (pageMatch.Success) {
+					return MakePageLink(pageMatch);
 				}
 			}
 			return temp;
