@@ -570,27 +570,26 @@ namespace RinGOch.WikiEngine
 			//keyword last but not least.
 
 			//[[と]]がついてる。
-			string temp = StripBracket(match.Groups[0].Value);
-			string temp3 = this.UnReplaceSpecialChars(temp);
-			string temp2 = temp3;
+			string label = this.UnReplaceSpecialChars(StripBracket(match.Groups[0].Value));
+			string pageName = label;
 			
 			//「wiki>ユーザーマニュアル」みたいにしたら表示wiki ファイル名ユーザーマニュアル
-			if ( temp3.IndexOf(">") > 0 ) {
+			if ( label.IndexOf(">") > 0 ) {
 
-				temp2 = temp3.Substring(temp3.IndexOf(">") + 1);
-				temp3 = temp3.Substring(0,temp3.IndexOf(">"));
+				pageName = label.Substring(label.IndexOf(">") + 1);
+				label = label.Substring(0,label.IndexOf(">"));
 			}
 
 			bool exist = false;
 			foreach ( WebPostInfo wpi in this.wikiPosts )
-				if ( wpi.FileName == temp2 ) {exist = true;break;
+				if ( wpi.FileName == pageName ) {exist = true;break;
 			}
 
 			if ( exist ) {
 
-				return "<a href=\"wiki.p2p?name=" + HttpUtility.UrlEncode(temp2) + "\">" + HttpUtility.HtmlEncode(temp3) + "</a>";
+				return "<a href=\"wiki.p2p?name=" + HttpUtility.UrlEncode(pageName) + "\">" + HttpUtility.HtmlEncode(label) + "</a>";
 			}else {
-				return HttpUtility.HtmlEncode(temp3) + "<a title=\"このページを編集します。\" href=\"edit.p2p?name=" + HttpUtility.UrlEncode(temp2) + "\">" + "?" + "</a>";
+				return HttpUtility.HtmlEncode(label) + "<a title=\"このページを編集します。\" href=\"edit.p2p?name=" + HttpUtility.UrlEncode(pageName) + "\">" + "?" + "</a>";
 			}
 		}
 		
