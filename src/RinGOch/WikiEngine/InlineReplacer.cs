@@ -381,7 +381,7 @@ namespace RinGOch.WikiEngine
 					if ( includingNames == null ) includingNames = new ArrayList();
 					if( name == wikiDisplaying.FileName || includingNames.Contains(reference.WikiName) || reference.Body.IndexOf("[[#include(" + wikiDisplaying.FileName + ")]]") >= 0 )
 					return "#includeエラー：無限ループが発生しています。至急修正してください";
-					string flesh = reference.Body;
+					string originalBody = reference.Body;
 					
 					includingNames.Add(wikiDisplaying.WikiName);
 					try {
@@ -391,7 +391,7 @@ namespace RinGOch.WikiEngine
 					}
 					template = TemplateFieldReplacer.ReplaceWikiFields(template,this.wikiHeader,reference,null);
 
-					reference.Body = flesh;
+					reference.Body = originalBody;
 					return template;
 				}else {
 					Match result = Regex.Match("[[" + name + "]]",@"\[\[(.+)\]\]");
@@ -400,10 +400,10 @@ namespace RinGOch.WikiEngine
 			}else
 			if ( enableEmbedded && enableComment && adrs.StartsWith("[[#comments(") ) {
 				string args = TextUtility.GetMiddleRangeString(adrs,"(",")"); 
-				string[] argss = args.Split(',');
-				string wikiname = argss[0];
-				string iCometNo = argss.Length > 1 ? argss[1] : "0"; 
-				return CommentTransformer.Transform(wikiname,iCometNo,this.wikiHeader,this.wikiDisplaying,this.wikiPosts);
+				string[] argList = args.Split(',');
+				string wikiname = argList[0];
+				string commentCount = argList.Length > 1 ? argList[1] : "0"; 
+				return CommentTransformer.Transform(wikiname,commentCount,this.wikiHeader,this.wikiDisplaying,this.wikiPosts);
 
 			}else
 			if ( enableEmbedded && adrs.StartsWith("[[#edit(") ) {
