@@ -491,10 +491,10 @@ namespace RinGOch.WikiEngine
 				
 				string template = HttpHtmlGenerator.ReadTemplateFile(@"template\wiki\wiki_newest.html");
 				
-				string t1 = template.Substring(0,template.IndexOf("<!--BEGIN LOOP-->"));
-				string t2
+				string beforeLoop = template.Substring(0,template.IndexOf("<!--BEGIN LOOP-->"));
+				string loop
 					= TextUtility.GetMiddleRangeString(template,"<!--BEGIN LOOP-->","<!--END LOOP-->");
-				string t3	= template.Substring(template.IndexOf("<!--END LOOP-->") + "<!--END LOOP-->".Length);
+				string afterLoop	= template.Substring(template.IndexOf("<!--END LOOP-->") + "<!--END LOOP-->".Length);
 				
 				//まず並び替え。
 				WebPostInfo[] clonedWikiPosts = (WebPostInfo[])this.wikiPosts.Clone();
@@ -513,23 +513,23 @@ namespace RinGOch.WikiEngine
 						if ( !current.WikiName.StartsWith("\0", StringComparison.Ordinal) ) {
 						
 							if ( !current.Posted.Date.Equals(beforeDate) ) {
-								if ( startedTableGenerating ) sb.Append(t3);
-								sb.Append(t1.Replace("%_newest_date%",current.Posted.ToString("yyyy-MM-dd")));
+								if ( startedTableGenerating ) sb.Append(afterLoop);
+								sb.Append(beforeLoop.Replace("%_newest_date%",current.Posted.ToString("yyyy-MM-dd")));
 								startedTableGenerating = true;
 								beforeDate = current.Posted.Date;
 							}
-							sb.Append(TemplateFieldReplacer.ReplaceWikiFields(t2,wikiHeader,current,null));
+							sb.Append(TemplateFieldReplacer.ReplaceWikiFields(loop,wikiHeader,current,null));
 							appearCount++;
 						}
 					}
 					if ( numCount == appearCount ) {
-						if ( startedTableGenerating ) sb.Append(t3);
+						if ( startedTableGenerating ) sb.Append(afterLoop);
 						startedTableGenerating = false;
 						break;
 					}
 				}
 				
-				if ( startedTableGenerating ) sb.Append(t3);
+				if ( startedTableGenerating ) sb.Append(afterLoop);
 
 				return sb.ToString();
 
