@@ -369,11 +369,11 @@ namespace RinGOch.WikiEngine
 
 		private string MakeEmbedded(Match match) {
 			
-			string adrs = match.Groups[0].Value;
+			string embedded = match.Groups[0].Value;
 			
-			if ( enableEmbedded && enableInclude && adrs.StartsWith("[[#include(") ) {
+			if ( enableEmbedded && enableInclude && embedded.StartsWith("[[#include(") ) {
 				string template = HttpHtmlGenerator.ReadTemplateFile(@"template\wiki\wiki_paragraph.html");
-				string name = TextUtility.GetMiddleRangeString(adrs,"(",")");
+				string name = TextUtility.GetMiddleRangeString(embedded,"(",")");
 				
 				WebPostInfo reference = WikiGenerator.GetNewestWikiName(wikiPosts,wikiHeader,name,Guid.Empty);
 				
@@ -398,31 +398,31 @@ namespace RinGOch.WikiEngine
 					return this.MakePageLink(result);
 				}
 			}else
-			if ( enableEmbedded && enableComment && adrs.StartsWith("[[#comments(") ) {
-				string args = TextUtility.GetMiddleRangeString(adrs,"(",")"); 
+			if ( enableEmbedded && enableComment && embedded.StartsWith("[[#comments(") ) {
+				string args = TextUtility.GetMiddleRangeString(embedded,"(",")"); 
 				string[] argList = args.Split(',');
 				string wikiname = argList[0];
 				string commentCount = argList.Length > 1 ? argList[1] : "0"; 
 				return CommentTransformer.Transform(wikiname,commentCount,this.wikiHeader,this.wikiDisplaying,this.wikiPosts);
 
 			}else
-			if ( enableEmbedded && adrs.StartsWith("[[#edit(") ) {
+			if ( enableEmbedded && embedded.StartsWith("[[#edit(") ) {
 				string title = "";
 				string name = "";
-				if ( adrs.IndexOf("\"") >= 0 ) {
-					title = TextUtility.GetMiddleRangeString(adrs,"(\"","\",\"");
-					name = TextUtility.GetMiddleRangeString(adrs,"\",\"","\")");
+				if ( embedded.IndexOf("\"") >= 0 ) {
+					title = TextUtility.GetMiddleRangeString(embedded,"(\"","\",\"");
+					name = TextUtility.GetMiddleRangeString(embedded,"\",\"","\")");
 				}else {
-					title = TextUtility.GetMiddleRangeString(adrs,"(",",");
-					name = TextUtility.GetMiddleRangeString(adrs,",",")");	
+					title = TextUtility.GetMiddleRangeString(embedded,"(",",");
+					name = TextUtility.GetMiddleRangeString(embedded,",",")");	
 				}
 				return @"<a title=" + "\"" + HttpUtility.HtmlEncode(title) + @"を編集"
 				+ "\"" +	" href=\"" + "edit.p2p?name=" + HttpUtility.UrlEncode(title)
 					+ "\">" + HttpUtility.HtmlEncode(name) + "</a>";
 			}else
-			if ( adrs.StartsWith("[[#img(") ) {
+			if ( embedded.StartsWith("[[#img(") ) {
 				
-				string para = TextUtility.GetMiddleRangeString(adrs,"(",")]").Replace("\"","");
+				string para = TextUtility.GetMiddleRangeString(embedded,"(",")]").Replace("\"","");
 				
 				if ( enableEmbedded ) {
 					WebPostInfo found 
@@ -445,9 +445,9 @@ namespace RinGOch.WikiEngine
 
 				return "<img src=\"" + para + "\" />";
 			}else
-			if ( adrs.StartsWith("[[#ref(") ) {
+			if ( embedded.StartsWith("[[#ref(") ) {
 
-				string para =TextUtility.GetMiddleRangeString(adrs,"(",")]").Replace("\"","");
+				string para =TextUtility.GetMiddleRangeString(embedded,"(",")]").Replace("\"","");
 				
 				if ( enableEmbedded ) {
 		
@@ -460,7 +460,7 @@ namespace RinGOch.WikiEngine
 							+ "\\" + para + "\">"
 							+ HttpUtility.HtmlEncode(para) + "</a>";
 					}else {
-						return adrs;
+						return embedded;
 					}
 				}else
 				if ( BlogMode ) {
@@ -472,14 +472,14 @@ namespace RinGOch.WikiEngine
 				}
 				
 				if ( !Regex.IsMatch(para,@"^((https?|ftp|news):|[^:/?#]*([/?#]|$))",RegexOptions.IgnoreCase) )
-					return adrs;
+					return embedded;
 				return "<a href=\"" + para
 					+ "\">"
 					+ HttpUtility.HtmlEncode(System.IO.Path.GetFileName(para)) + "</a>";
 			}else
-			if ( enableEmbedded && adrs.StartsWith("[[#newest(") ) {
+			if ( enableEmbedded && embedded.StartsWith("[[#newest(") ) {
 
-				string num = TextUtility.GetMiddleRangeString(adrs,"(",")");
+				string num = TextUtility.GetMiddleRangeString(embedded,"(",")");
 				if ( !TextUtility.IsNumeric(num) )
 					return "";
 
@@ -534,7 +534,7 @@ namespace RinGOch.WikiEngine
 				return sb.ToString();
 
 			}
-			return adrs;
+			return embedded;
 		}
 
 		/// <summary>
