@@ -74,7 +74,7 @@ namespace RinGOch.HtmlGenerators {
                 wikiname = "FrontPage";
             }
             WebPostInfo newest = null;
-            bool existsTharoundowner = false;
+            bool foundOwnerPost = false;
             Array.Sort(posts, new WebPostInfoComparer());
             foreach (WebPostInfo wpi in posts) {
                 if (wpi.WikiName == wikiname) {
@@ -83,15 +83,15 @@ namespace RinGOch.HtmlGenerators {
                         break;
                     }
                     //ここ要注意
-                    bool ignored = !existsTharoundowner;
+                    bool considered = !foundOwnerPost;
 
                     //ローカルトリップが設定された記事は、誰も違うトリップで編集することは出来ません
                     if (wpi.Trip != null && ByteArrayComparer.Comparer(wpi.Trip, info.Trip) == 0 && wpi.IsEffectiveSignature()) {
-                        existsTharoundowner = true;
-                        ignored = true;
+                        foundOwnerPost = true;
+                        considered = true;
                     }
 
-                    if (ignored) {
+                    if (considered) {
                         if (newest == null) {
                             newest = wpi;
                         } else if (newest.Posted < wpi.Posted) {
