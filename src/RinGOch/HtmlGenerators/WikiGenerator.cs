@@ -294,16 +294,16 @@ namespace RinGOch.HtmlGenerators {
 
             foreach (string wikiname in names) {
                 string loop = TextUtility.GetMiddleRangeString(pageloop, "<!--BEGIN LOOP-->", "<!--END LOOP-->");
-                string loop2 = pageloop.Substring(0, pageloop.IndexOf("<!--BEGIN LOOP-->"));
+                string pageBlock = pageloop.Substring(0, pageloop.IndexOf("<!--BEGIN LOOP-->"));
                 foreach (WebPostInfo post in accepted_posts) {
                     if (wikiname.Equals(post.WikiName)) {
                         string namereplaced = TemplateFieldReplacer.ReplaceField(loop, "%_post_name%", post.Name == "" ? "" : "　( " + post.Name + " )");
-                        loop2 += TemplateFieldReplacer.ReplaceCommonPostFields(namereplaced, post);
+                        pageBlock += TemplateFieldReplacer.ReplaceCommonPostFields(namereplaced, post);
                     }
                 }
-                loop2 = TemplateFieldReplacer.ReplaceField(loop2, "%_wikiname%", wikiname.Equals("") ? "FrontPage" : wikiname);
-                loop2 += pageloop.Substring(pageloop.IndexOf("<!--END LOOP-->") + "<!--END LOOP-->".Length);
-                sb.Append(loop2);
+                pageBlock = TemplateFieldReplacer.ReplaceField(pageBlock, "%_wikiname%", wikiname.Equals("") ? "FrontPage" : wikiname);
+                pageBlock += pageloop.Substring(pageloop.IndexOf("<!--END LOOP-->") + "<!--END LOOP-->".Length);
+                sb.Append(pageBlock);
             }
             sb.Append(TemplateFieldReplacer.ReplaceCommonHeaderFields(historypage.Substring(historypage.IndexOf("<!--END PAGE LOOP-->") + "<!--END PAGE LOOP-->".Length), info));
             header = TemplateFieldReplacer.ReplaceWikiFields(header, info, null, accepted_posts);
@@ -345,10 +345,10 @@ namespace RinGOch.HtmlGenerators {
             sb.Append(TemplateFieldReplacer.ReplaceWikiFields(listpage.Substring(0, listpage.IndexOf("<!--BEGIN LOOP-->")),
                 info, wpi, accepted_posts).Replace("%_bbs_triplist%", GenerateTripList(info)));
 
-            string wnf = "\0" + wpi.WikiName + ":\0";
+            string attachPrefix = "\0" + wpi.WikiName + ":\0";
             ArrayList attachwpi = new ArrayList();
             foreach (WebPostInfo w in accepted_posts) {
-                if (w.Data != null && w.FileName.StartsWith(wnf)) {
+                if (w.Data != null && w.FileName.StartsWith(attachPrefix)) {
                     attachwpi.Add(w);
                 }
             }
@@ -357,7 +357,7 @@ namespace RinGOch.HtmlGenerators {
 
             foreach (WebPostInfo w in attachwpi) {
                 sb.Append(TemplateFieldReplacer.ReplaceField(TemplateFieldReplacer.ReplaceWikiFields(loop, info, w, accepted_posts, true),
-                    "%_wiki_attach_filename%", w.FileName.Substring(wnf.Length)));
+                    "%_wiki_attach_filename%", w.FileName.Substring(attachPrefix.Length)));
             }
 
             sb.Append(TemplateFieldReplacer.ReplaceWikiFields(listpage.Substring(listpage.IndexOf("<!--END LOOP-->") + "<!--END LOOP-->".Length),
@@ -375,9 +375,9 @@ namespace RinGOch.HtmlGenerators {
             string footer = ReadAttachFileListHeader(HttpHtmlGenerator.ReadTemplateFile(@"template\wiki\wiki_footer.html"));
             string listpage = HttpHtmlGenerator.ReadTemplateFile(@"template\wiki\wiki_attach_list.html");
 
-            string loopwn = TextUtility.GetMiddleRangeString(listpage, "<!--BEGIN WIKINAME LOOP-->", "<!--BEGIN ATTACH LOOP-->");
-            string loopwn2 = TextUtility.GetMiddleRangeString(listpage, "<!--END ATTACH LOOP-->", "<!--END WIKINAME LOOP-->");
-            string loopattr = TextUtility.GetMiddleRangeString(listpage, "<!--BEGIN ATTACH LOOP-->", "<!--END ATTACH LOOP-->");
+            string wikinameLoopHead = TextUtility.GetMiddleRangeString(listpage, "<!--BEGIN WIKINAME LOOP-->", "<!--BEGIN ATTACH LOOP-->");
+            string wikinameLoopTail = TextUtility.GetMiddleRangeString(listpage, "<!--END ATTACH LOOP-->", "<!--END WIKINAME LOOP-->");
+            string attachLoop = TextUtility.GetMiddleRangeString(listpage, "<!--BEGIN ATTACH LOOP-->", "<!--END ATTACH LOOP-->");
 
             WebPostInfo[] accepted_posts = WebCacheReader.ReadAllPost(info.GUID);
             sb.Append(TemplateFieldReplacer.ReplaceWikiFields(header, info, null, accepted_posts));
@@ -413,14 +413,14 @@ namespace RinGOch.HtmlGenerators {
                 for (int j = 0; j < wikinames.Count; j++) {
                     string pagename = (string)wikinames[j];
                     string split = (string)wikinameandsplitter[j];
-                    sb.Append(TemplateFieldReplacer.ReplaceField(loopwn, "%_wikiname%", pagename));
+                    sb.Append(TemplateFieldReplacer.ReplaceField(wikinameLoopHead, "%_wikiname%", pagename));
                     foreach (WebPostInfo w in removedspecialpages) {
                         if (w.FileName.StartsWith(split)) {
-                            sb.Append(TemplateFieldReplacer.ReplaceField(TemplateFieldReplacer.ReplaceWikiFields(loopattr, info, w, accepted_posts, true),
+                            sb.Append(TemplateFieldReplacer.ReplaceField(TemplateFieldReplacer.ReplaceWikiFields(attachLoop, info, w, accepted_posts, true),
                                     "%_wiki_attach_filename%", w.FileName.Substring(split.Length)));
                         }
                     }
-                    sb.Append(TemplateFieldReplacer.ReplaceField(loopwn2, "%_wikiname%", pagename));
+                    sb.Append(TemplateFieldReplacer.ReplaceField(wikinameLoopTail, "%_wikiname%", pagename));
                 }
                 sb.Append(TemplateFieldReplacer.ReplaceWikiFields(listpage.Substring(listpage.IndexOf("<!--END WIKINAME LOOP-->") + "<!--END WIKINAME LOOP-->".Length),
                     info, null, accepted_posts));
