@@ -125,7 +125,7 @@ namespace RinGOch.HtmlGenerators {
                 if (wpi.Data == null) {
                     header = TemplateFieldReplacer.ReplaceWikiFields(header, info, wpi, accepted_posts, ref isFirstPage);
                     string body = Engine.Transform(wpi.Body, info, accepted_posts, wpi);
-                    footer = TemplateFieldReplacer.ReplaceWikiFields(footer, info, wpi, accepted_posts, ref isFirstPage).Replace("&ver;", "1.05").Replace("&time;",
+                    footer = TemplateFieldReplacer.ReplaceWikiFields(footer, info, wpi, accepted_posts, ref isFirstPage).Replace("&ver;", EngineVersion.WikiEngineVersion).Replace("&time;",
                         (DateTime.Now - time).TotalSeconds.ToString("0.00"));
                     return header + body + footer;
                 } else {
@@ -133,7 +133,7 @@ namespace RinGOch.HtmlGenerators {
                     string attachpage = TemplateFieldReplacer.ReplaceField(HttpHtmlGenerator.ReadTemplateFile(@"template\wiki\wiki_attach_info.html"), "%_wiki_attach_filename%", wpi.FileName.Substring(wpi.FileName.IndexOf(":\0") + 2));
                     string body = Engine.Transform(TemplateFieldReplacer.ReplaceWikiFields(attachpage, info, wpi, accepted_posts, ref isFirstPage),
                         info, accepted_posts, wpi);
-                    footer = TemplateFieldReplacer.ReplaceWikiFields(footer, info, wpi, accepted_posts, ref isFirstPage).Replace("&ver;", "1.05").Replace("&time;",
+                    footer = TemplateFieldReplacer.ReplaceWikiFields(footer, info, wpi, accepted_posts, ref isFirstPage).Replace("&ver;", EngineVersion.WikiEngineVersion).Replace("&time;",
                         (DateTime.Now - time).TotalSeconds.ToString("0.00"));
                     return header + body + footer;
                 }
@@ -141,7 +141,7 @@ namespace RinGOch.HtmlGenerators {
                 wpi = new WebPostInfo("", "", DateTime.Now, Guid.Empty, null, null, wikiname, null);
                 header = TemplateFieldReplacer.ReplaceWikiFields(header, info, wpi, accepted_posts, ref isFirstPage);
                 string body = Engine.Transform(HttpHtmlGenerator.ReadTemplateFile(@"template\wiki\wiki_noname.html"), info, accepted_posts, wpi);
-                footer = TemplateFieldReplacer.ReplaceWikiFields(footer, info, wpi, accepted_posts, ref isFirstPage).Replace("&ver;", "1.05").Replace("&time;",
+                footer = TemplateFieldReplacer.ReplaceWikiFields(footer, info, wpi, accepted_posts, ref isFirstPage).Replace("&ver;", EngineVersion.WikiEngineVersion).Replace("&time;",
                     (DateTime.Now - time).TotalSeconds.ToString("0.00"));
                 return header + body + footer;
             }
@@ -170,7 +170,7 @@ namespace RinGOch.HtmlGenerators {
                 sb.Append(TemplateFieldReplacer.ReplaceWikiFields(loop, info, GetNewestWikiName(accepted_posts, info, wikiname, Guid.Empty), accepted_posts));
             }
             sb.Append(TemplateFieldReplacer.ReplaceCommonHeaderFields(listpage.Substring(listpage.IndexOf("<!--END LOOP-->") + "<!--END LOOP-->".Length), info));
-            footer = TemplateFieldReplacer.ReplaceWikiFields(footer, info, null, accepted_posts).Replace("&ver;", "1.05").Replace("&time;",
+            footer = TemplateFieldReplacer.ReplaceWikiFields(footer, info, null, accepted_posts).Replace("&ver;", EngineVersion.WikiEngineVersion).Replace("&time;",
                 (DateTime.Now - time).TotalSeconds.ToString("0.00"));
             return header + sb.ToString() + footer;
         }
@@ -199,7 +199,7 @@ namespace RinGOch.HtmlGenerators {
                     triplist = GenerateTripList(info, TextUtility.XmlToTrip(Encoding.ASCII.GetString(wpi.Trip)));
                 } else {
                     header = TemplateFieldReplacer.ReplaceWikiFields(header, info, wpi, accepted_posts);
-                    footer = TemplateFieldReplacer.ReplaceWikiFields(footer, info, wpi, accepted_posts).Replace("&ver;", "1.05").Replace("&d;",
+                    footer = TemplateFieldReplacer.ReplaceWikiFields(footer, info, wpi, accepted_posts).Replace("&ver;", EngineVersion.WikiEngineVersion).Replace("&d;",
                         DateTime.Now.ToString("yyyyMMddHHmmss")).
                         Replace("&time;", (DateTime.Now - time).TotalSeconds.ToString("0.00"));
                     return header + HttpUtility.HtmlEncode(wpi.WikiName) + "はロック中のため編集できません" + footer;
@@ -223,7 +223,7 @@ namespace RinGOch.HtmlGenerators {
 
 
             header = TemplateFieldReplacer.ReplaceWikiFields(header, info, wpi, accepted_posts);
-            footer = TemplateFieldReplacer.ReplaceWikiFields(footer, info, wpi, accepted_posts).Replace("&ver;", "1.05").Replace("&d;",
+            footer = TemplateFieldReplacer.ReplaceWikiFields(footer, info, wpi, accepted_posts).Replace("&ver;", EngineVersion.WikiEngineVersion).Replace("&d;",
                 DateTime.Now.ToString("yyyyMMddHHmmss")).
                 Replace("&time;", (DateTime.Now - time).TotalSeconds.ToString("0.00"));
             return header + editpage + footer;
@@ -265,7 +265,7 @@ namespace RinGOch.HtmlGenerators {
 
 
             header = TemplateFieldReplacer.ReplaceWikiFields(header, info, wpi, accepted_posts);
-            footer = TemplateFieldReplacer.ReplaceWikiFields(footer, info, wpi, accepted_posts).Replace("&ver;", "1.05").Replace("&d;",
+            footer = TemplateFieldReplacer.ReplaceWikiFields(footer, info, wpi, accepted_posts).Replace("&ver;", EngineVersion.WikiEngineVersion).Replace("&d;",
                 DateTime.Now.ToString("yyyyMMddHHmmss")).
                 Replace("&time;", (DateTime.Now - time).TotalSeconds.ToString("0.00"));
             return header + editpage + footer;
@@ -307,7 +307,7 @@ namespace RinGOch.HtmlGenerators {
             }
             sb.Append(TemplateFieldReplacer.ReplaceCommonHeaderFields(historypage.Substring(historypage.IndexOf("<!--END PAGE LOOP-->") + "<!--END PAGE LOOP-->".Length), info));
             header = TemplateFieldReplacer.ReplaceWikiFields(header, info, null, accepted_posts);
-            footer = TemplateFieldReplacer.ReplaceWikiFields(footer, info, null, accepted_posts).Replace("&ver;", "1.05").Replace("&time;",
+            footer = TemplateFieldReplacer.ReplaceWikiFields(footer, info, null, accepted_posts).Replace("&ver;", EngineVersion.WikiEngineVersion).Replace("&time;",
                 (DateTime.Now - time).TotalSeconds.ToString("0.00"));
             return header + sb.ToString() + footer;
         }
@@ -363,7 +363,7 @@ namespace RinGOch.HtmlGenerators {
             sb.Append(TemplateFieldReplacer.ReplaceWikiFields(listpage.Substring(listpage.IndexOf("<!--END LOOP-->") + "<!--END LOOP-->".Length),
                     info, wpi, accepted_posts).Replace("%_bbs_triplist%", GenerateTripList(info)));
 
-            sb.Append(TemplateFieldReplacer.ReplaceWikiFields(footer, info, wpi, accepted_posts).Replace("&ver;", "1.05").
+            sb.Append(TemplateFieldReplacer.ReplaceWikiFields(footer, info, wpi, accepted_posts).Replace("&ver;", EngineVersion.WikiEngineVersion).
                 Replace("&time;", (DateTime.Now - time).TotalSeconds.ToString("0.00")));
             return sb.ToString();
         }
@@ -425,7 +425,7 @@ namespace RinGOch.HtmlGenerators {
                 sb.Append(TemplateFieldReplacer.ReplaceWikiFields(listpage.Substring(listpage.IndexOf("<!--END WIKINAME LOOP-->") + "<!--END WIKINAME LOOP-->".Length),
                     info, null, accepted_posts));
                 //foot
-                sb.Append(TemplateFieldReplacer.ReplaceWikiFields(footer, info, null, accepted_posts).Replace("&ver;", "1.05").
+                sb.Append(TemplateFieldReplacer.ReplaceWikiFields(footer, info, null, accepted_posts).Replace("&ver;", EngineVersion.WikiEngineVersion).
                     Replace("&time;", (DateTime.Now - time).TotalSeconds.ToString("0.00")));
                 return sb.ToString();
             }
