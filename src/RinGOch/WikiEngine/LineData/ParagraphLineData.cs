@@ -11,8 +11,8 @@ namespace RinGOch.WikiEngine.LineData
 		/// LineDataのコンストラクタ。
 		/// </summary>
 		/// <param name="content">行の値</param>
-		public ParagraphLineData( string content, bool type )
-			: base( string.Empty, content, type ? TAG_P : "span", "" )
+		public ParagraphLineData( string content, bool isParagraph )
+			: base( string.Empty, content, isParagraph ? TAG_P : "span", "" )
 		{
 		}
 		/// <summary>
