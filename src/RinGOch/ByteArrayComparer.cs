@@ -11,12 +11,12 @@ namespace RinGOch
 			object x,
 			object y) {
 			
-			return ByteArrayComparer.Comparer(
+			return ByteArrayComparer.Compare(
 				(byte[])x,
 				(byte[])y);
 		}
 
-		public static int Comparer (byte[] x,byte[] y) {
+		public static int Compare (byte[] x,byte[] y) {
 			if (x == null)
 			{
 				return -1;

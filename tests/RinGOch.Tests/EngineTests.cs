@@ -48,12 +48,12 @@ namespace RinGOch.Tests
 		}
 
 		[Fact]
-		public void RegetPostRange2PicksTheAskedPosts()
+		public void RegetPostRangePicksTheAskedPosts()
 		{
 			var posts = new[] { "11111111", "aaaaaaaa", "22222222", "33333333" }
 				.Select(g => new WebPostInfo("", g, DateTime.Now, new Guid(g + "-0000-0000-0000-000000000000"), null, null, "", null))
 				.ToArray();
-			Func<string, string> pick = para => string.Join(" ", BBSGenerator.RegetPostRange2(para, posts).Select(p => p.Body));
+			Func<string, string> pick = para => string.Join(" ", BBSGenerator.RegetPostRange(para, posts).Select(p => p.Body));
 
 			Assert.Equal("22222222 33333333", pick("l2"));
 			Assert.Equal("aaaaaaaa 22222222", pick("2-3"));

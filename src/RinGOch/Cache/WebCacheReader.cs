@@ -62,7 +62,7 @@ namespace RinGOch
 		/// <summary>
 		/// ページのポストのうち、idsにあるものだけ
 		/// </summary>
-		public static WebPostInfo[] ReadAllPostusingGuid(Guid page, Guid[] ids)
+		public static WebPostInfo[] ReadAllPostUsingGuid(Guid page, Guid[] ids)
 		{
 			ArrayList list = new ArrayList();
 			foreach (WebPostInfo post in ReadAllPost(page))

@@ -104,7 +104,7 @@ namespace RinGOch.HtmlGenerators {
 				}
 				#endregion
 				#region 該当レスからの応答
-				foreach (WebPostInfo resInfo in WebCacheReader.ReadAllPostusingGuid(info.GUID, new Guid[] { id })) {
+				foreach (WebPostInfo resInfo in WebCacheReader.ReadAllPostUsingGuid(info.GUID, new Guid[] { id })) {
 					if (id.Equals(resInfo.GUID) && resInfo.Data != null) {
 						mime = HttpServer.GetMimeType(resInfo.FileName);
 
@@ -433,10 +433,10 @@ namespace RinGOch.HtmlGenerators {
 
 		public static WebPostInfo[] RegetPostRange(string para, WebPostInfo[] posts_clone, bool sort) {
 			if (sort) Array.Sort(posts_clone, new WebPostInfoComparer());
-			return RegetPostRange2(para, posts_clone);
+			return RegetPostRange(para, posts_clone);
 		}
 
-		public static WebPostInfo[] RegetPostRange2(string para, WebPostInfo[] posts_clone) {
+		public static WebPostInfo[] RegetPostRange(string para, WebPostInfo[] posts_clone) {
 			if (para == "") {
 				return posts_clone;
 			}

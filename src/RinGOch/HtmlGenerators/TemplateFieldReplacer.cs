@@ -160,7 +160,7 @@ namespace RinGOch.HtmlGenerators
 				{
 					if (!checkSign || (checkSign && post.IsEffectiveSignature())) {
 						nameTrip = post.Name.Replace("◆", "") + "◆" + TextUtility.XmlToTrip(Encoding.ASCII.GetString(post.Trip));
-						if (ByteArrayComparer.Comparer(post.Trip, info.Trip) == 0)
+						if (ByteArrayComparer.Compare(post.Trip, info.Trip) == 0)
 							nameTrip += "(ロック中)";
 						checkSign = false;
 					}

@@ -86,7 +86,7 @@ namespace RinGOch.HtmlGenerators {
                     bool considered = !foundOwnerPost;
 
                     //ローカルトリップが設定された記事は、誰も違うトリップで編集することは出来ません
-                    if (wpi.Trip != null && ByteArrayComparer.Comparer(wpi.Trip, info.Trip) == 0 && wpi.IsEffectiveSignature()) {
+                    if (wpi.Trip != null && ByteArrayComparer.Compare(wpi.Trip, info.Trip) == 0 && wpi.IsEffectiveSignature()) {
                         foundOwnerPost = true;
                         considered = true;
                     }
@@ -194,7 +194,7 @@ namespace RinGOch.HtmlGenerators {
             WebPostInfo wpi = GetNewestWikiName(accepted_posts, info, wikiname, id);
 
             String triplist = "";
-            if (wpi != null && wpi.Trip != null && ByteArrayComparer.Comparer(wpi.Trip, info.Trip) == 0) {
+            if (wpi != null && wpi.Trip != null && ByteArrayComparer.Compare(wpi.Trip, info.Trip) == 0) {
                 if (KeyTools.ExistsManageKey(Encoding.ASCII.GetString(info.Trip))) {
                     triplist = GenerateTripList(info, TextUtility.XmlToTrip(Encoding.ASCII.GetString(wpi.Trip)));
                 } else {
@@ -440,7 +440,7 @@ namespace RinGOch.HtmlGenerators {
             }
             mime = "*/*";
             try {
-                WebPostInfo[] postdata = WebCacheReader.ReadAllPostusingGuid(info.GUID, new Guid[] { id });
+                WebPostInfo[] postdata = WebCacheReader.ReadAllPostUsingGuid(info.GUID, new Guid[] { id });
                 if (postdata != null && postdata.Length > 0) {
                     if (postdata[0].Trip == null || ((postdata[0].Trip != null) && postdata[0].IsEffectiveSignature())) {
                         DateTime d = postdata[0].Posted;
