@@ -1761,9 +1761,9 @@ namespace RinGOch.HtmlGenerators
 
 		private static string GetHolidayName(DateTime date)
 		{
-			DateTime VD = new DateTime(1948, 7, 20); // 祝日法施行
+			DateTime holidayLawEnforced = new DateTime(1948, 7, 20); // 祝日法施行
 
-			if (date.Date < VD) return "";
+			if (date.Date < holidayLawEnforced) return "";
 
 			// 月ですばやく検索
 			switch (date.Month)

@@ -415,13 +415,13 @@ namespace RinGOch.HtmlGenerators
 			return doc.ToString();
 		}
 		#region ゲートウェイリストページ
-		private static string WebListPage(StringDictionary param,bool IsTwoLoop)
+		private static string WebListPage(StringDictionary param,bool isRdf)
 		{
 			var doc=new StringBuilder();
 			int count=0;
 
 			string temp;
-			if (IsTwoLoop)
+			if (isRdf)
 				temp=HttpHtmlGenerator.ReadTemplateFile(
 					@"template\gateway\index.rdf");
 			else
@@ -429,7 +429,7 @@ namespace RinGOch.HtmlGenerators
 					@"template\gateway\list.html");
 
 			//Rdf用のアレンジ
-			if (IsTwoLoop)
+			if (isRdf)
 			{
 				temp=HttpHtmlGenerator.ReplaceLocalAddress(temp);
 				temp=temp.Replace("&utcNow;",DateTime.UtcNow.ToString("yyyy-MM-dd HH\\:mm\\:ss"));
@@ -439,7 +439,7 @@ namespace RinGOch.HtmlGenerators
 			string cate=param["cate"];
 			bool order=true;
 			var headers=Interface.GetWebHeaders();
-			int max=IsTwoLoop?50:headers.Length;
+			int max=isRdf?50:headers.Length;
 
 			try{order=bool.Parse(param["order"]);}catch{}
 			if (cate==null)cate="";
@@ -667,7 +667,7 @@ namespace RinGOch.HtmlGenerators
 				temp_writer=temp.Substring(temp.IndexOf("<!--END LOOP-->")
 					+ "<!--END LOOP-->".Length);
 
-				if (!IsTwoLoop)
+				if (!isRdf)
 				{
 					//フィールド置換
 					//前のページ
@@ -724,7 +724,7 @@ namespace RinGOch.HtmlGenerators
 
 				doc.Append(temp_writer);
 
-				if (!IsTwoLoop || IsTwoLoop&&t==1)
+				if (!isRdf || isRdf&&t==1)
 				{
 					break;
 				}
